@@ -158,7 +158,7 @@ public static class Program
             text.WriteLine($"reticle {(reticle.enabled ? reticle.Filled ? "filled" : "ring" : "hidden")}");
         var ring = UnityEngine.Object.FindObjectsByType<RepairProgress>().FirstOrDefault();
         if (ring != null)
-            text.WriteLine($"repair ring {(ring.enabled ? $"alpha {ring.color.a:0.00}" : "hidden")}");
+            text.WriteLine($"repair ring {(ring.builtMesh?.currentVertCount > 0 ? $"drawn, {ring.builtMesh.currentVertCount} vertices" : "hidden")}");
         foreach (var box in UnityEngine.Object.FindObjectsByType<BulbBox>())
         {
             int bulbs = Enumerable.Range(0, box.transform.childCount).Count(index => box.transform.GetChild(index).name.StartsWith("Bulb ") && box.transform.GetChild(index).gameObject.activeSelf);
