@@ -19,11 +19,9 @@ public sealed class CottageDoor : MonoBehaviour
 
     private AudioSource audioSource;
     private Quaternion closedRotation;
-    // 0 is closed and 1 fully open; the rotation eases between them.
+    // True while open or opening; openness runs from 0 (closed) to 1 (fully open) after it.
+    private bool open;
     private float openness;
-
-    /// <summary>True while open or opening, false while closed or closing.</summary>
-    public bool IsOpen { get; private set; }
 
     private void Awake()
     {
@@ -37,7 +35,7 @@ public sealed class CottageDoor : MonoBehaviour
     public void Open()
     {
         // The monster asks every frame it nears a doorway, so an open or opening door is left alone.
-        if (!IsOpen)
+        if (!open)
         {
             Toggle();
         }
@@ -45,19 +43,19 @@ public sealed class CottageDoor : MonoBehaviour
 
     public void Toggle()
     {
-        IsOpen = !IsOpen;
-        AudioClip clip = IsOpen ? openSound : closeSound;
+        open = !open;
+        AudioClip clip = open ? openSound : closeSound;
         if (clip != null)
         {
             GameAudioSettings settings = GameAudioSettings.Current;
             audioSource.outputAudioMixerGroup = settings?.AudioOutput;
-            audioSource.PlayOneShot(clip, settings?.DoorVolume(IsOpen) ?? 1f);
+            audioSource.PlayOneShot(clip, settings?.DoorVolume(open) ?? 1f);
         }
     }
 
     private void Update()
     {
-        float target = IsOpen ? 1f : 0f;
+        float target = open ? 1f : 0f;
         if (openness == target)
         {
             return;
