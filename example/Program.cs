@@ -65,9 +65,13 @@ public static class Program
                     Wait(Number(1));
                     return null;
                 case "hold":
-                    EngineHost.SetKey(words[1], true);
+                    // Keys joined by + are held together, as for a crouched or sprinting walk.
+                    var keys = words[1].Split('+');
+                    foreach (var key in keys)
+                        EngineHost.SetKey(key, true);
                     Wait(Number(2));
-                    EngineHost.SetKey(words[1], false);
+                    foreach (var key in keys)
+                        EngineHost.SetKey(key, false);
                     return null;
                 case "press":
                     EngineHost.SetKey(words[1], true);
