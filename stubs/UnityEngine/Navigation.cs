@@ -5,12 +5,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine.AI
 {
-    public enum NavMeshPathStatus
-    {
-        PathComplete = 0,
-        PathPartial = 1,
-        PathInvalid = 2
-    }
+    public enum NavMeshPathStatus { PathComplete, PathPartial, PathInvalid }
 
     public struct NavMeshHit
     {
@@ -29,12 +24,6 @@ namespace UnityEngine.AI
     {
         public Vector3[] corners { get; internal set; } = new Vector3[0];
         public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
-
-        public void ClearCorners()
-        {
-            corners = new Vector3[0];
-            status = NavMeshPathStatus.PathInvalid;
-        }
     }
 
     public static class NavMesh
@@ -44,73 +33,58 @@ namespace UnityEngine.AI
         const int WalkableArea = 1;
         const float EndProjection = 0.5f;
 
-        static IEnumerable<OrientedBox> Surfaces()
-        {
-            foreach (var collider in Engine.Live<BoxCollider>())
-            {
-                // Moving bodies and agents are not part of the baked scenery.
-                if (!collider.enabled || collider.isTrigger || collider.GetComponent<Rigidbody>() != null || collider.GetComponentInParent<NavMeshAgent>() != null)
-                    continue;
-                yield return collider.Solid;
-            }
-        }
-
-        // Nearest point of the box face that looks most upwards.
-        static Vector3 ClosestOnTop(OrientedBox box, Vector3 point)
-        {
-            int up = 0;
-            for (int index = 1; index < 3; index++)
-                if (Mathf.Abs(box.Axis(index).y) > Mathf.Abs(box.Axis(up).y)) up = index;
-            Vector3 normal = box.Axis(up) * Mathf.Sign(box.Axis(up).y), result = box.center + normal * box.Half(up);
-            for (int index = 0; index < 3; index++)
-            {
-                if (index == up) continue;
-                result += box.Axis(index) * Mathf.Clamp(Vector3.Dot(point - box.center, box.Axis(index)), -box.Half(index), box.Half(index));
-            }
-            return result;
-        }
-
-        public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
+        // The nearest point on the upward face of the scenery boxes within maxDistance.
+        internal static bool Sample(Vector3 source, out NavMeshHit hit, float maxDistance, int areaMask)
         {
             float infinity = float.PositiveInfinity;
             hit = new NavMeshHit { position = new Vector3(infinity, infinity, infinity), distance = infinity };
             if ((areaMask & WalkableArea) == 0) return false;
-            foreach (var box in Surfaces())
+            foreach (var collider in Engine.Live<BoxCollider>())
             {
-                Vector3 point = ClosestOnTop(box, sourcePosition);
-                float distance = Vector3.Distance(point, sourcePosition);
+                // Moving bodies and agents are not part of the baked scenery.
+                if (!collider.enabled || collider.isTrigger || collider.GetComponent<Rigidbody>() != null
+                    || collider.GetComponentInParent<NavMeshAgent>() != null)
+                    continue;
+                var box = collider.Solid;
+                int up = 0;
+                for (int index = 1; index < 3; index++)
+                    if (Mathf.Abs(box.Axis(index).y) > Mathf.Abs(box.Axis(up).y)) up = index;
+                Vector3 point = box.center + box.Axis(up) * (Mathf.Sign(box.Axis(up).y) * box.Half(up));
+                for (int index = 0; index < 3; index++)
+                {
+                    float along = Vector3.Dot(source - box.center, box.Axis(index));
+                    if (index != up) point += box.Axis(index) * Mathf.Clamp(along, -box.Half(index), box.Half(index));
+                }
+                float distance = Vector3.Distance(point, source);
                 if (distance <= maxDistance && distance < hit.distance)
                     hit = new NavMeshHit { position = point, distance = distance, hit = true };
             }
             return hit.hit;
         }
 
-        public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, NavMeshQueryFilter filter) =>
-            SamplePosition(sourcePosition, out hit, maxDistance, filter.areaMask);
-
-        public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path)
+        // Straight paths: both ends must lie on the surface.
+        internal static bool Path(Vector3 source, Vector3 target, int areaMask, NavMeshPath path)
         {
-            path.ClearCorners();
-            if (!SamplePosition(sourcePosition, out NavMeshHit start, EndProjection, areaMask) ||
-                !SamplePosition(targetPosition, out NavMeshHit end, EndProjection, areaMask))
-                return false;
-            path.corners = new[] { start.position, end.position };
-            path.status = NavMeshPathStatus.PathComplete;
-            return true;
+            bool found = Sample(source, out NavMeshHit start, EndProjection, areaMask);
+            found &= Sample(target, out NavMeshHit end, EndProjection, areaMask);
+            path.corners = found ? new[] { start.position, end.position } : new Vector3[0];
+            path.status = found ? NavMeshPathStatus.PathComplete : NavMeshPathStatus.PathInvalid;
+            return found;
         }
 
+        public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, NavMeshQueryFilter filter) =>
+            Sample(sourcePosition, out hit, maxDistance, filter.areaMask);
+
         public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, NavMeshQueryFilter filter, NavMeshPath path) =>
-            CalculatePath(sourcePosition, targetPosition, filter.areaMask, path);
+            Path(sourcePosition, targetPosition, filter.areaMask, path);
     }
 
     public class NavMeshAgent : Behaviour
     {
         const float OnMeshTolerance = 0.3f;
         readonly NavMeshPath path = new NavMeshPath();
-        Vector3 simulated;
-        Vector3 lastWritten;
-        bool placed;
-        bool followTransform = true;
+        Vector3 simulated, lastWritten;
+        bool placed, followTransform = true;
 
         public int agentTypeID { get; set; }
         public int areaMask { get; set; } = NavMesh.AllAreas;
@@ -126,7 +100,7 @@ namespace UnityEngine.AI
         public NavMeshPathStatus pathStatus { get; private set; } = NavMeshPathStatus.PathComplete;
         // Paths are computed at once.
         public bool pathPending => false;
-        public bool isOnNavMesh => NavMesh.SamplePosition(nextPosition, out _, OnMeshTolerance, areaMask);
+        public bool isOnNavMesh => NavMesh.Sample(nextPosition, out _, OnMeshTolerance, areaMask);
         public Vector3 steeringTarget => hasPath ? Destination : nextPosition;
         public float remainingDistance => hasPath ? Vector3.Distance(nextPosition, Destination) : 0f;
         Vector3 Destination => path.corners[path.corners.Length - 1];
@@ -145,15 +119,11 @@ namespace UnityEngine.AI
 
         public Vector3 nextPosition
         {
-            get
-            {
-                Sync();
-                return simulated;
-            }
+            get { Sync(); return simulated; }
             // The simulated position stays on the surface; a point off it is ignored.
             set
             {
-                if (NavMesh.SamplePosition(value, out NavMeshHit hit, OnMeshTolerance + Mathf.Abs(baseOffset), areaMask))
+                if (NavMesh.Sample(value, out NavMeshHit hit, OnMeshTolerance + Mathf.Abs(baseOffset), areaMask))
                 {
                     simulated = hit.position;
                     placed = true;
@@ -164,7 +134,7 @@ namespace UnityEngine.AI
         void Place()
         {
             simulated = FootOfTransform;
-            if (NavMesh.SamplePosition(simulated, out NavMeshHit hit, OnMeshTolerance, areaMask)) simulated = hit.position;
+            if (NavMesh.Sample(simulated, out NavMeshHit hit, OnMeshTolerance, areaMask)) simulated = hit.position;
             lastWritten = transform.position;
             placed = true;
         }
@@ -183,31 +153,25 @@ namespace UnityEngine.AI
         }
 
         public bool CalculatePath(Vector3 targetPosition, NavMeshPath path) =>
-            NavMesh.CalculatePath(nextPosition, targetPosition, areaMask, path);
+            NavMesh.Path(nextPosition, targetPosition, areaMask, path);
 
         public bool SetDestination(Vector3 target)
         {
-            if (!NavMesh.CalculatePath(nextPosition, target, areaMask, path))
-            {
-                pathStatus = NavMeshPathStatus.PathInvalid;
-                hasPath = false;
-                return false;
-            }
+            hasPath = NavMesh.Path(nextPosition, target, areaMask, path);
             pathStatus = path.status;
-            hasPath = true;
-            return true;
+            return hasPath;
         }
 
         public void ResetPath()
         {
-            path.ClearCorners();
+            path.corners = new Vector3[0];
             hasPath = false;
             velocity = Vector3.zero;
         }
 
         public bool Warp(Vector3 newPosition)
         {
-            if (!NavMesh.SamplePosition(newPosition, out NavMeshHit hit, OnMeshTolerance, areaMask)) return false;
+            if (!NavMesh.Sample(newPosition, out NavMeshHit hit, OnMeshTolerance, areaMask)) return false;
             simulated = hit.position;
             placed = true;
             ResetPath();

@@ -37,7 +37,8 @@ namespace UnityEngine
         {
             Vector3 x = transform.TransformVector(new Vector3(size.x, 0f, 0f)), y = transform.TransformVector(new Vector3(0f, size.y, 0f));
             Vector3 z = transform.TransformVector(new Vector3(0f, 0f, size.z));
-            var box = Of(transform.TransformPoint(localCenter), new Vector3(x.magnitude, y.magnitude, z.magnitude) * 0.5f, transform.rotation);
+            var half = new Vector3(x.magnitude, y.magnitude, z.magnitude) * 0.5f;
+            var box = Of(transform.TransformPoint(localCenter), half, transform.rotation);
             // Zero sizes keep the rotation's axis.
             if (x.sqrMagnitude > 1e-12f) box.axisX = x.normalized;
             if (y.sqrMagnitude > 1e-12f) box.axisY = y.normalized;
@@ -74,7 +75,8 @@ namespace UnityEngine
                     if (Mathf.Abs(start) > extent) return false;
                     continue;
                 }
-                float near = Mathf.Min((-extent - start) / speed, (extent - start) / speed), far = Mathf.Max((-extent - start) / speed, (extent - start) / speed);
+                float first = (-extent - start) / speed, second = (extent - start) / speed;
+                float near = Mathf.Min(first, second), far = Mathf.Max(first, second);
                 if (near > enter)
                 {
                     enter = near;
@@ -94,7 +96,8 @@ namespace UnityEngine
             depth = float.PositiveInfinity;
             for (int index = 0; index < 15; index++)
             {
-                Vector3 axis = index < 3 ? Axis(index) : index < 6 ? other.Axis(index - 3) : Vector3.Cross(Axis((index - 6) / 3), other.Axis(index % 3));
+                Vector3 axis = index < 3 ? Axis(index) : index < 6 ? other.Axis(index - 3)
+                    : Vector3.Cross(Axis((index - 6) / 3), other.Axis(index % 3));
                 if (axis.sqrMagnitude < 1e-6f) continue;
                 axis = axis.normalized;
                 float distance = Vector3.Dot(offset, axis), overlap = Extent(axis) + other.Extent(axis) - Mathf.Abs(distance);
@@ -139,7 +142,6 @@ namespace UnityEngine
 
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
-        public float mass { get; set; } = 1f;
         public Vector3 linearVelocity { get => velocity; set { velocity = value; sleeping = false; } }
         public Vector3 angularVelocity { get => spin; set { spin = value; sleeping = false; } }
 
@@ -155,7 +157,8 @@ namespace UnityEngine
             sleeping = false;
             if (useGravity) velocity += Physics.gravity * deltaTime;
             // Sub-steps of at most half the box's thinnest half extent keep it from passing through floors.
-            float reach = own != null ? Mathf.Max(0.01f, 0.5f * Mathf.Min(own.Solid.half.x, Mathf.Min(own.Solid.half.y, own.Solid.half.z))) : 1f;
+            Vector3 half = own != null ? own.Solid.half : Vector3.one;
+            float reach = Mathf.Max(0.01f, 0.5f * Mathf.Min(half.x, Mathf.Min(half.y, half.z)));
             int steps = Mathf.Clamp(Mathf.CeilToInt(velocity.magnitude * deltaTime / reach), 1, 64);
             var previous = touching;
             touching = new HashSet<Collider>();
@@ -164,7 +167,10 @@ namespace UnityEngine
             {
                 transform.position += velocity * (deltaTime / steps);
                 if (spin.sqrMagnitude > 1e-8f)
-                    transform.rotation = Quaternion.AngleAxis(spin.magnitude * deltaTime / steps * Mathf.Rad2Deg, spin.normalized) * transform.rotation;
+                {
+                    float angle = spin.magnitude * deltaTime / steps * Mathf.Rad2Deg;
+                    transform.rotation = Quaternion.AngleAxis(angle, spin.normalized) * transform.rotation;
+                }
                 if (own == null) continue;
                 foreach (var other in Physics.Solids(own))
                 {
@@ -173,9 +179,12 @@ namespace UnityEngine
                     float into = Vector3.Dot(velocity, normal);
                     if (into < 0f)
                     {
-                        // The other collider is static, so the relative velocity is this body's velocity.
+                        // Other colliders count as static, so the relative velocity is this body's own.
                         if (!previous.Contains(other) && !touching.Contains(other))
-                            Engine.SendMessage(gameObject, "OnCollisionEnter", new Collision { relativeVelocity = velocity, collider = other });
+                        {
+                            var collision = new Collision { relativeVelocity = velocity, collider = other };
+                            Engine.SendMessage(gameObject, "OnCollisionEnter", collision);
+                        }
                         velocity -= normal * into;
                     }
                     supported |= normal.y > 0.7f;
@@ -216,15 +225,18 @@ namespace UnityEngine
         public Vector3 velocity { get; private set; }
         float HalfHeight => Mathf.Max(height * 0.5f, radius);
         // Other shapes see the capsule as its upright bounding box.
-        internal override OrientedBox Solid => OrientedBox.Of(transform.TransformPoint(center), new Vector3(radius, HalfHeight, radius), Quaternion.identity);
+        internal override OrientedBox Solid =>
+            OrientedBox.Of(transform.TransformPoint(center), new Vector3(radius, HalfHeight, radius), Quaternion.identity);
 
         internal override bool Raycast(Vector3 origin, Vector3 direction, float inflate, out float distance, out Vector3 normal)
         {
-            Vector3 bottom = transform.TransformPoint(center) + Vector3.down * (HalfHeight - radius), top = bottom + Vector3.up * 2f * (HalfHeight - radius);
+            Vector3 bottom = transform.TransformPoint(center) + Vector3.down * (HalfHeight - radius);
+            Vector3 top = bottom + Vector3.up * 2f * (HalfHeight - radius);
             float reach = radius + inflate;
             distance = float.PositiveInfinity;
             normal = Vector3.zero;
-            if ((origin - new Vector3(bottom.x, Mathf.Clamp(origin.y, bottom.y, top.y), bottom.z)).sqrMagnitude <= reach * reach) return false;
+            if ((origin - new Vector3(bottom.x, Mathf.Clamp(origin.y, bottom.y, top.y), bottom.z)).sqrMagnitude <= reach * reach)
+                return false;
             // The side is an upright cylinder and the ends are spheres; the first entry wins.
             float offsetX = origin.x - bottom.x, offsetZ = origin.z - bottom.z, a = direction.x * direction.x + direction.z * direction.z;
             float b = offsetX * direction.x + offsetZ * direction.z, c = offsetX * offsetX + offsetZ * offsetZ - reach * reach;
@@ -239,7 +251,8 @@ namespace UnityEngine
             }
             foreach (var sphere in new[] { bottom, top })
             {
-                float along = Vector3.Dot(origin - sphere, direction), rest = along * along - (origin - sphere).sqrMagnitude + reach * reach;
+                float along = Vector3.Dot(origin - sphere, direction);
+                float rest = along * along - (origin - sphere).sqrMagnitude + reach * reach;
                 float entry = -along - Mathf.Sqrt(Mathf.Max(rest, 0f));
                 if (rest < 0f || entry < 0f || entry >= distance) continue;
                 distance = entry;
@@ -259,16 +272,19 @@ namespace UnityEngine
         // The sideways move that takes the vertical cylinder at point out of the prism; false when apart.
         bool SidePush(OrientedBox prism, Vector3 point, out Vector3 push)
         {
-            Vector3 axisX = new Vector3(prism.axisX.x, 0f, prism.axisX.z).normalized, axisZ = new Vector3(prism.axisZ.x, 0f, prism.axisZ.z).normalized;
+            Vector3 axisX = new Vector3(prism.axisX.x, 0f, prism.axisX.z).normalized;
+            Vector3 axisZ = new Vector3(prism.axisZ.x, 0f, prism.axisZ.z).normalized;
             float localX = Vector3.Dot(point - prism.center, axisX), localZ = Vector3.Dot(point - prism.center, axisZ);
-            float gapX = localX - Mathf.Clamp(localX, -prism.half.x, prism.half.x), gapZ = localZ - Mathf.Clamp(localZ, -prism.half.z, prism.half.z);
+            float gapX = localX - Mathf.Clamp(localX, -prism.half.x, prism.half.x);
+            float gapZ = localZ - Mathf.Clamp(localZ, -prism.half.z, prism.half.z);
             float distance = Mathf.Sqrt(gapX * gapX + gapZ * gapZ);
             push = (axisX * gapX + axisZ * gapZ) * ((radius - distance) / Mathf.Max(distance, 1e-6f));
             if (distance >= radius - 1e-4f) return false;
             if (distance > 1e-6f) return true;
             // The centre is inside: leave through the nearest side.
             float right = prism.half.x - localX + radius, left = localX + prism.half.x + radius;
-            float front = prism.half.z - localZ + radius, back = localZ + prism.half.z + radius, least = Mathf.Min(Mathf.Min(right, left), Mathf.Min(front, back));
+            float front = prism.half.z - localZ + radius, back = localZ + prism.half.z + radius;
+            float least = Mathf.Min(Mathf.Min(right, left), Mathf.Min(front, back));
             push = least == right ? axisX * right : least == left ? -axisX * left : least == front ? axisZ * front : -axisZ * back;
             return true;
         }
@@ -300,8 +316,10 @@ namespace UnityEngine
                         SidePush(prism, middle, out Vector3 push);
                         // A blocker whose top is within stepOffset of the feet is stepped onto when there is headroom.
                         float rise = prism.center.y + prism.Extent(Vector3.up) - (middle.y - HalfHeight);
-                        if (rise > 0f && rise <= stepOffset && prisms.TrueForAll(other => !Touches(other, middle + Vector3.up * rise)))
+                        if (rise > 0f && rise <= stepOffset + 1e-4f && prisms.TrueForAll(other => !Touches(other, middle + Vector3.up * rise)))
+                        {
                             middle.y += rise;
+                        }
                         else
                         {
                             middle += push;
@@ -340,7 +358,6 @@ namespace UnityEngine
     {
         public const int IgnoreRaycastLayer = 1 << 2;
         public const int DefaultRaycastLayers = ~IgnoreRaycastLayer;
-        public const int AllLayers = ~0;
         const float Far = float.PositiveInfinity;
         const QueryTriggerInteraction Global = QueryTriggerInteraction.UseGlobal;
         static readonly HashSet<(int, int)> ignoredPairs = new HashSet<(int, int)>();
@@ -379,26 +396,34 @@ namespace UnityEngine
         {
             var result = new List<Collider>();
             foreach (var other in Engine.Live<Collider>())
-                if (other.enabled && !other.isTrigger && !other.transform.IsChildOf(self.transform) && !ignoredPairs.Contains((self.GetInstanceID(), other.GetInstanceID())))
-                    result.Add(other);
+            {
+                bool ignored = ignoredPairs.Contains((self.GetInstanceID(), other.GetInstanceID()));
+                if (other.enabled && !other.isTrigger && !ignored && !other.transform.IsChildOf(self.transform)) result.Add(other);
+            }
             return result;
         }
 
         static IEnumerable<Collider> Queried(int layerMask, QueryTriggerInteraction query)
         {
             foreach (var collider in Engine.Live<Collider>())
-                if (collider.enabled && (layerMask & (1 << collider.gameObject.layer)) != 0 && !(collider.isTrigger && query == QueryTriggerInteraction.Ignore))
-                    yield return collider;
+            {
+                bool skipTrigger = collider.isTrigger && query == QueryTriggerInteraction.Ignore;
+                if (collider.enabled && !skipTrigger && (layerMask & (1 << collider.gameObject.layer)) != 0) yield return collider;
+            }
         }
 
-        static List<RaycastHit> Cast(Vector3 origin, Vector3 direction, float radius, float maxDistance, int layerMask, QueryTriggerInteraction query)
+        static List<RaycastHit> Cast(Vector3 origin, Vector3 direction, float radius, float maxDistance, int layerMask,
+            QueryTriggerInteraction query)
         {
             var hits = new List<RaycastHit>();
             if (direction.sqrMagnitude < 1e-12f) return hits;
             direction = direction.normalized;
             foreach (var collider in Queried(layerMask, query))
                 if (collider.Raycast(origin, direction, radius, out float distance, out Vector3 normal) && distance <= maxDistance)
-                    hits.Add(new RaycastHit { point = origin + direction * distance - normal * radius, normal = normal, distance = distance, collider = collider });
+                {
+                    Vector3 point = origin + direction * distance - normal * radius;
+                    hits.Add(new RaycastHit { point = point, normal = normal, distance = distance, collider = collider });
+                }
             return hits;
         }
 
@@ -410,20 +435,21 @@ namespace UnityEngine
             return hitInfo.collider != null;
         }
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Far, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = Global) =>
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo,
+            float maxDistance = Far, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = Global) =>
             Nearest(Cast(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
 
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Far, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = Global) =>
-            Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Far, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = Global) =>
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction,
+            float maxDistance = Far, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = Global) =>
             Cast(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction).ToArray();
 
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = Far, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = Global) =>
+        public static RaycastHit[] RaycastAll(Ray ray,
+            float maxDistance = Far, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = Global) =>
             RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
 
         // Like Unity's, the results are unsorted and capped at the array's length.
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = Far, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = Global)
+        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results,
+            float maxDistance = Far, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = Global)
         {
             var hits = Cast(ray.origin, ray.direction, 0f, maxDistance, layerMask, queryTriggerInteraction);
             int count = Math.Min(hits.Count, results.Length);
@@ -432,10 +458,12 @@ namespace UnityEngine
         }
 
         // The swept sphere is a ray against shapes grown by the radius (box corners stay square).
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Far, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = Global) =>
+        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo,
+            float maxDistance = Far, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = Global) =>
             Nearest(Cast(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
 
-        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = Global)
+        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation,
+            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = Global)
         {
             var box = OrientedBox.Of(center, halfExtents, orientation);
             foreach (var collider in Queried(layerMask, queryTriggerInteraction))
