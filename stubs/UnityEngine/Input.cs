@@ -2,6 +2,7 @@
 // written for this project because the engine cannot run here.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text.Json;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.Controls;
@@ -12,19 +13,14 @@ namespace UnityEngine.InputSystem.Controls
     {
         public bool isPressed { get; private set; }
         public bool wasPressedThisFrame { get; private set; }
-        public bool wasReleasedThisFrame { get; private set; }
-        public float ReadValue() => isPressed ? 1f : 0f;
 
         internal void Set(bool down)
         {
-            if (down == isPressed)
-                return;
+            wasPressedThisFrame |= down && !isPressed;
             isPressed = down;
-            wasPressedThisFrame |= down;
-            wasReleasedThisFrame |= !down;
         }
 
-        internal void EndFrame() => wasPressedThisFrame = wasReleasedThisFrame = false;
+        internal override void EndFrame() => wasPressedThisFrame = false;
     }
 
     public class KeyControl : ButtonControl { }
@@ -32,39 +28,26 @@ namespace UnityEngine.InputSystem.Controls
     public class Vector2Control : InputControl
     {
         internal Vector2 value;
-        public Vector2 ReadValue() => value;
+
+        internal override void EndFrame() => value = Vector2.zero;
     }
 }
 
 namespace UnityEngine.InputSystem
 {
-    public abstract class InputControl { }
+    public abstract class InputControl
+    {
+        internal abstract void EndFrame();
+    }
 
     public sealed class Keyboard
     {
-        internal readonly Dictionary<string, KeyControl> keys = new(StringComparer.OrdinalIgnoreCase);
-
-        Keyboard()
-        {
-            foreach (string key in new[] { "w", "a", "s", "d", "space", "leftShift", "leftCtrl", "g" })
-                keys[key] = new KeyControl();
-        }
-
         public static Keyboard current { get; } = new();
-        public KeyControl wKey => keys["w"];
-        public KeyControl aKey => keys["a"];
-        public KeyControl sKey => keys["s"];
-        public KeyControl dKey => keys["d"];
-        public KeyControl spaceKey => keys["space"];
-        public KeyControl leftShiftKey => keys["leftShift"];
-        public KeyControl leftCtrlKey => keys["leftCtrl"];
-        public KeyControl gKey => keys["g"];
+        public KeyControl gKey => (KeyControl)InputHost.controls["<Keyboard>/g"];
     }
 
     public sealed class Mouse
     {
-        Mouse() { }
-
         public static Mouse current { get; } = new();
         public ButtonControl leftButton { get; } = new();
         public Vector2Control delta { get; } = new();
@@ -72,38 +55,30 @@ namespace UnityEngine.InputSystem
 
     internal static class InputHost
     {
+        // Every control by its binding path, such as "<Keyboard>/w".
+        internal static readonly Dictionary<string, InputControl> controls = new(StringComparer.OrdinalIgnoreCase)
+        {
+            ["<Mouse>/leftButton"] = Mouse.current.leftButton,
+            ["<Mouse>/delta"] = Mouse.current.delta
+        };
+
+        static InputHost()
+        {
+            foreach (string key in new[] { "w", "a", "s", "d", "space", "leftShift", "leftCtrl", "g" })
+                controls["<Keyboard>/" + key] = new KeyControl();
+        }
+
         internal static void EndFrame()
         {
-            foreach (KeyControl key in Keyboard.current.keys.Values)
-                key.EndFrame();
-            Mouse.current.leftButton.EndFrame();
-            Mouse.current.delta.value = Vector2.zero;
+            foreach (InputControl control in controls.Values)
+                control.EndFrame();
         }
 
         internal static void Reset()
         {
-            foreach (KeyControl key in Keyboard.current.keys.Values)
-                key.Set(false);
-            Mouse.current.leftButton.Set(false);
+            foreach (ButtonControl button in controls.Values.OfType<ButtonControl>())
+                button.Set(false);
             EndFrame();
-        }
-
-        internal static ButtonControl FindButton(string name) =>
-            name.Equals("leftButton", StringComparison.OrdinalIgnoreCase) ? Mouse.current.leftButton
-                : Keyboard.current.keys.GetValueOrDefault(name);
-
-        // Resolves a binding path such as "<Keyboard>/w"; a control no device here has is null.
-        internal static InputControl FindControl(string path)
-        {
-            string[] parts = path.Split('/');
-            if (parts.Length != 2)
-                return null;
-            if (parts[0].Equals("<Keyboard>", StringComparison.OrdinalIgnoreCase))
-                return Keyboard.current.keys.GetValueOrDefault(parts[1]);
-            if (!parts[0].Equals("<Mouse>", StringComparison.OrdinalIgnoreCase))
-                return null;
-            return parts[1].Equals("delta", StringComparison.OrdinalIgnoreCase) ? Mouse.current.delta
-                : parts[1].Equals("leftButton", StringComparison.OrdinalIgnoreCase) ? Mouse.current.leftButton : null;
         }
     }
 
@@ -129,46 +104,31 @@ namespace UnityEngine.InputSystem
 
         public static InputActionAsset FromJson(string json)
         {
-            using JsonDocument document = JsonDocument.Parse(json, new JsonDocumentOptions { AllowTrailingCommas = true, CommentHandling = JsonCommentHandling.Skip });
-            var asset = new InputActionAsset { name = Text(document.RootElement, "name") };
-            foreach (JsonElement element in Items(document.RootElement, "maps"))
-            {
-                var map = new InputActionMap(Text(element, "name"));
-                foreach (JsonElement action in Items(element, "actions"))
-                    map.actions.Add(new InputAction(map, Text(action, "name")));
-                foreach (JsonElement binding in Items(element, "bindings"))
-                {
-                    map.bindings.Add(new InputBinding
-                    {
-                        name = Text(binding, "name"), path = Text(binding, "path"), groups = Text(binding, "groups"),
-                        action = Text(binding, "action"), isComposite = Flag(binding, "isComposite"),
-                        isPartOfComposite = Flag(binding, "isPartOfComposite")
-                    });
-                }
-                asset.maps.Add(map);
-            }
+            AssetData data = JsonSerializer.Deserialize<AssetData>(json);
+            var asset = new InputActionAsset { name = data.name };
+            asset.maps.AddRange(data.maps.Select(map => new InputActionMap(map.name, map.actions.Select(action => action.name), map.bindings)));
             return asset;
         }
 
         internal static bool Same(string first, string second) => string.Equals(first, second, StringComparison.OrdinalIgnoreCase);
 
-        static string Text(JsonElement element, string property) =>
-            element.TryGetProperty(property, out JsonElement value) && value.ValueKind == JsonValueKind.String ? value.GetString() : "";
-
-        static bool Flag(JsonElement element, string property) =>
-            element.TryGetProperty(property, out JsonElement value) && value.ValueKind == JsonValueKind.True;
-
-        static IEnumerable<JsonElement> Items(JsonElement element, string property) =>
-            element.TryGetProperty(property, out JsonElement value) && value.ValueKind == JsonValueKind.Array
-                ? value.EnumerateArray() : Array.Empty<JsonElement>();
+        // The layout of an .inputactions file; other properties there are ignored.
+        sealed record AssetData(string name, List<MapData> maps);
+        sealed record MapData(string name, List<ActionData> actions, List<InputBinding> bindings);
+        sealed record ActionData(string name);
     }
 
-    public sealed class InputActionMap : IDisposable
+    public sealed class InputActionMap
     {
         internal readonly List<InputAction> actions = new();
         internal readonly List<InputBinding> bindings = new();
 
-        public InputActionMap(string name = null) => this.name = name;
+        internal InputActionMap(string name, IEnumerable<string> actionNames, IEnumerable<InputBinding> bindings)
+        {
+            this.name = name;
+            actions.AddRange(actionNames.Select(action => new InputAction(this, action)));
+            this.bindings.AddRange(bindings);
+        }
 
         public string name { get; }
         public bool enabled { get; private set; }
@@ -182,14 +142,7 @@ namespace UnityEngine.InputSystem
         public void Disable() => enabled = false;
         public void Dispose() => Disable();
 
-        public InputActionMap Clone()
-        {
-            var copy = new InputActionMap(name) { bindingMask = bindingMask };
-            copy.bindings.AddRange(bindings);
-            foreach (InputAction action in actions)
-                copy.actions.Add(new InputAction(copy, action.name));
-            return copy;
-        }
+        public InputActionMap Clone() => new(name, actions.Select(action => action.name), bindings) { bindingMask = bindingMask };
 
         // Composite parts carry the groups; the composite itself stands or falls with its parts.
         internal bool Masked(InputBinding binding) =>
@@ -199,83 +152,64 @@ namespace UnityEngine.InputSystem
 
     public sealed class InputAction
     {
+        static readonly string[] Sides = { "up", "down", "left", "right" };
+
         internal InputAction(InputActionMap map, string name) => (actionMap, this.name) = (map, name);
 
         public string name { get; }
         public InputActionMap actionMap { get; }
-        public bool enabled => actionMap.enabled;
 
-        public TValue ReadValue<TValue>() where TValue : struct
-        {
-            Vector2 value = enabled ? Evaluate(out _) : Vector2.zero;
-            if (typeof(TValue) == typeof(Vector2))
-                return (TValue)(object)value;
-            if (typeof(TValue) == typeof(float))
-                return (TValue)(object)value.x;
-            throw new InvalidOperationException($"Action '{name}' cannot be read as {typeof(TValue).Name}.");
-        }
+        public TValue ReadValue<TValue>() where TValue : struct => (TValue)(object)(actionMap.enabled ? Evaluate().value : Vector2.zero);
 
         // Unity's default press point is 0.5 of full actuation.
-        public bool IsPressed() => enabled && Evaluate(out _).magnitude >= 0.5f;
-
-        public bool WasPressedThisFrame()
-        {
-            bool pressed = false;
-            if (enabled)
-                Evaluate(out pressed);
-            return pressed;
-        }
+        public bool IsPressed() => actionMap.enabled && Evaluate().value.magnitude >= 0.5f;
+        public bool WasPressedThisFrame() => actionMap.enabled && Evaluate().pressedThisFrame;
 
         // The most actuated binding wins, as Unity resolves conflicts for value actions. A button
-        // reads as (value, 0), so a float action takes x.
-        Vector2 Evaluate(out bool pressedThisFrame)
+        // reads as (value, 0).
+        (Vector2 value, bool pressedThisFrame) Evaluate()
         {
             Vector2 best = Vector2.zero;
-            pressedThisFrame = false;
+            bool pressed = false;
             List<InputBinding> bindings = actionMap.bindings;
             for (int index = 0; index < bindings.Count; index++)
             {
                 InputBinding binding = bindings[index];
                 if (binding.isPartOfComposite || !InputActionAsset.Same(binding.action, name) || actionMap.Masked(binding))
                     continue;
-                Vector2 value = binding.isComposite ? Composite(index, ref pressedThisFrame) : Read(binding.path, ref pressedThisFrame);
+                Vector2 value = binding.isComposite ? Composite(index, ref pressed) : Read(binding.path, ref pressed);
                 if (value.sqrMagnitude > best.sqrMagnitude)
                     best = value;
             }
-            return best;
+            return (best, pressed);
         }
 
         static Vector2 Read(string path, ref bool pressedThisFrame)
         {
-            InputControl control = InputHost.FindControl(path);
+            InputControl control = InputHost.controls.GetValueOrDefault(path);
             if (control is Vector2Control vector)
-                return vector.ReadValue();
+                return vector.value;
             if (control is not ButtonControl button)
                 return Vector2.zero;
             pressedThisFrame |= button.wasPressedThisFrame;
-            return new Vector2(button.ReadValue(), 0f);
+            return new Vector2(button.isPressed ? 1f : 0f, 0f);
         }
 
         // A 2D vector composite from its up/down/left/right parts, normalized like Unity's default
         // mode so diagonals keep unit length.
         Vector2 Composite(int index, ref bool pressedThisFrame)
         {
-            float up = 0f, down = 0f, left = 0f, right = 0f;
-            List<InputBinding> bindings = actionMap.bindings;
-            for (int part = index + 1; part < bindings.Count && bindings[part].isPartOfComposite; part++)
+            float[] amounts = new float[Sides.Length];
+            foreach (InputBinding part in actionMap.bindings.Skip(index + 1).TakeWhile(binding => binding.isPartOfComposite))
             {
-                if (actionMap.Masked(bindings[part]))
+                if (actionMap.Masked(part))
                     continue;
-                float amount = Read(bindings[part].path, ref pressedThisFrame).x;
-                switch (bindings[part].name.ToLowerInvariant())
-                {
-                    case "up": up = Math.Max(up, amount); break;
-                    case "down": down = Math.Max(down, amount); break;
-                    case "left": left = Math.Max(left, amount); break;
-                    case "right": right = Math.Max(right, amount); break;
-                }
+                float amount = Read(part.path, ref pressedThisFrame).x;
+                int side = Array.IndexOf(Sides, part.name.ToLowerInvariant());
+                if (side >= 0)
+                    amounts[side] = Math.Max(amounts[side], amount);
             }
-            return new Vector2(right - left, up - down).normalized;
+            return new Vector2(amounts[3] - amounts[2], amounts[0] - amounts[1]).normalized;
         }
     }
 }
@@ -285,7 +219,8 @@ namespace UnityEngine
     public static partial class EngineHost
     {
         public static void SetKey(string key, bool down) =>
-            (InputHost.FindButton(key) ?? throw new ArgumentException($"Unknown key '{key}'.")).Set(down);
+            ((InputHost.controls.GetValueOrDefault("<Keyboard>/" + key) ?? InputHost.controls.GetValueOrDefault("<Mouse>/" + key))
+                as ButtonControl ?? throw new ArgumentException($"Unknown key '{key}'.")).Set(down);
 
         public static void MoveMouse(float dx, float dy) => Mouse.current.delta.value += new Vector2(dx, dy);
     }

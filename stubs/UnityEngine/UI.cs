@@ -24,14 +24,8 @@ namespace UnityEngine
         public Vector2 sizeDelta { get; set; } = new(100f, 100f);
 
         // A root overlay canvas is driven by the screen: it covers it, centred on its middle.
-        internal bool IsRootOverlayCanvas
-        {
-            get
-            {
-                Canvas canvas = gameObject != null ? gameObject.GetComponent<Canvas>() : null;
-                return canvas != null && canvas.renderMode == RenderMode.ScreenSpaceOverlay && canvas.isRootCanvas;
-            }
-        }
+        internal bool IsRootOverlayCanvas => gameObject != null && gameObject.GetComponent<Canvas>() is Canvas canvas && canvas != null
+            && canvas.renderMode == RenderMode.ScreenSpaceOverlay && canvas.rootCanvas == canvas;
 
         // How much the anchors stretch the rect over the parent's size.
         Vector2 Stretch => parent is RectTransform rectParent
@@ -78,11 +72,8 @@ namespace UnityEngine
             }
         }
 
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            Vector2 stretch = Stretch;
-            sizeDelta = axis == Axis.Horizontal ? new Vector2(size - stretch.x, sizeDelta.y) : new Vector2(sizeDelta.x, size - stretch.y);
-        }
+        public void SetSizeWithCurrentAnchors(Axis axis, float size) => sizeDelta = axis == Axis.Horizontal
+            ? new Vector2(size - Stretch.x, sizeDelta.y) : new Vector2(sizeDelta.x, size - Stretch.y);
     }
 
     public sealed class Canvas : Behaviour
@@ -90,19 +81,8 @@ namespace UnityEngine
         public RenderMode renderMode { get; set; } = RenderMode.ScreenSpaceOverlay;
         public int sortingOrder { get; set; }
 
-        public bool isRootCanvas => rootCanvas == this;
-
-        public Canvas rootCanvas
-        {
-            get
-            {
-                Canvas root = this;
-                for (Transform node = transform.parent; node != null; node = node.parent)
-                    if (node.gameObject.GetComponent<Canvas>() is Canvas found && found != null)
-                        root = found;
-                return root;
-            }
-        }
+        public Canvas rootCanvas => RectTransformUtility.Lineage(transform).Select(node => node.GetComponent<Canvas>())
+            .LastOrDefault(found => found != null) ?? this;
     }
 
     public sealed class CanvasGroup : Behaviour
@@ -118,45 +98,41 @@ namespace UnityEngine
 
     public static class RectTransformUtility
     {
+        // The object of the node, then those of its parents up to the root.
+        internal static IEnumerable<GameObject> Lineage(Transform node)
+        {
+            for (; node != null; node = node.parent)
+                yield return node.gameObject;
+        }
+
+        // Only overlay canvases are used, so the camera is ignored: the ray runs straight into the screen.
         public static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera camera, out Vector2 localPoint)
         {
             localPoint = Vector2.zero;
             if (rect == null)
                 return false;
-            // An overlay canvas lies in the screen plane, so the ray runs straight into the screen.
-            Vector3 origin = new(screenPoint.x, screenPoint.y, 0f);
-            Vector3 direction = Vector3.forward;
-            if (camera != null)
-            {
-                Ray ray = camera.ScreenPointToRay(screenPoint);
-                origin = ray.origin;
-                direction = ray.direction;
-            }
-            var chain = new List<Transform>();
-            for (Transform node = rect; node != null; node = node.parent)
-            {
-                if (camera == null && node is RectTransform rectNode && rectNode.IsRootOverlayCanvas)
-                {
-                    origin -= new Vector3(Screen.width * 0.5f, Screen.height * 0.5f, 0f);
-                    break;
-                }
-                chain.Add(node);
-            }
-            for (int index = chain.Count - 1; index >= 0; index--)
-            {
-                Transform node = chain[index];
-                Quaternion inverse = Quaternion.Inverse(node.localRotation);
-                Vector3 scale = node.localScale;
-                origin = inverse * (origin - node.localPosition);
-                direction = inverse * direction;
-                origin = new Vector3(origin.x / scale.x, origin.y / scale.y, origin.z / scale.z);
-                direction = new Vector3(direction.x / scale.x, direction.y / scale.y, direction.z / scale.z);
-            }
+            (Vector3 origin, Vector3 direction) = ScreenRay(rect, screenPoint);
             if (Mathf.Abs(direction.z) < 1e-6f)
                 return false;
             Vector3 hit = origin - direction * (origin.z / direction.z);
             localPoint = new Vector2(hit.x, hit.y);
             return true;
+        }
+
+        // The screen ray in the node's local space, carried down from the root overlay canvas.
+        static (Vector3 origin, Vector3 direction) ScreenRay(Transform node, Vector2 screenPoint)
+        {
+            if (node == null)
+                return (new Vector3(screenPoint.x, screenPoint.y, 0f), Vector3.forward);
+            if (node is RectTransform rectNode && rectNode.IsRootOverlayCanvas)
+                return (new Vector3(screenPoint.x - Screen.width * 0.5f, screenPoint.y - Screen.height * 0.5f, 0f), Vector3.forward);
+            (Vector3 origin, Vector3 direction) = ScreenRay(node.parent, screenPoint);
+            Quaternion inverse = Quaternion.Inverse(node.localRotation);
+            Vector3 scale = node.localScale;
+            origin = inverse * (origin - node.localPosition);
+            direction = inverse * direction;
+            return (new Vector3(origin.x / scale.x, origin.y / scale.y, origin.z / scale.z),
+                new Vector3(direction.x / scale.x, direction.y / scale.y, direction.z / scale.z));
         }
     }
 
@@ -166,25 +142,25 @@ namespace UnityEngine
         {
             if (target == null || !target.activeInHierarchy)
                 return;
-            RunTriggers(target, EventTriggerType.PointerDown);
-            var selectable = target.GetComponent<Selectable>();
-            if (selectable != null && selectable.IsActive() && selectable.IsInteractable())
-                EventSystem.current?.SetSelectedGameObject(target);
-            RunTriggers(target, EventTriggerType.PointerUp);
-            target.GetComponent<Button>()?.Press();
-            RunTriggers(target, EventTriggerType.PointerClick);
+            var button = target.GetComponent<Button>();
+            if (button == null || !button.isActiveAndEnabled || !button.IsInteractable())
+                return;
+            EventSystem.current?.SetSelectedGameObject(target);
+            button.onClick.Invoke();
         }
 
         public static void PointerEnter(GameObject target) => RunTriggers(target, EventTriggerType.PointerEnter);
         public static void PointerExit(GameObject target) => RunTriggers(target, EventTriggerType.PointerExit);
 
-        internal static void RunTriggers(GameObject target, EventTriggerType type)
+        static void RunTriggers(GameObject target, EventTriggerType type)
         {
             if (target == null || !target.activeInHierarchy)
                 return;
             foreach (EventTrigger trigger in target.components.OfType<EventTrigger>().ToArray())
                 if (trigger.isActiveAndEnabled)
-                    trigger.Execute(type, new BaseEventData(EventSystem.current));
+                    foreach (EventTrigger.Entry entry in trigger.triggers.ToArray())
+                        if (entry.eventID == type)
+                            entry.callback?.Invoke(new BaseEventData());
         }
     }
 }
@@ -196,30 +172,18 @@ namespace UnityEngine.Events
 
     public class UnityEvent
     {
-        readonly List<UnityAction> calls = new();
+        UnityAction calls;
 
-        public void AddListener(UnityAction call) => calls.Add(call ?? throw new ArgumentNullException(nameof(call)));
-        public void RemoveListener(UnityAction call) => calls.RemoveAll(listener => listener.Equals(call));
-
-        public void Invoke()
-        {
-            foreach (UnityAction call in calls.ToArray())
-                call();
-        }
+        public void AddListener(UnityAction call) => calls += call ?? throw new ArgumentNullException(nameof(call));
+        public void Invoke() => calls?.Invoke();
     }
 
     public class UnityEvent<T0>
     {
-        readonly List<UnityAction<T0>> calls = new();
+        UnityAction<T0> calls;
 
-        public void AddListener(UnityAction<T0> call) => calls.Add(call ?? throw new ArgumentNullException(nameof(call)));
-        public void RemoveListener(UnityAction<T0> call) => calls.RemoveAll(listener => listener.Equals(call));
-
-        public void Invoke(T0 arg0)
-        {
-            foreach (UnityAction<T0> call in calls.ToArray())
-                call(arg0);
-        }
+        public void AddListener(UnityAction<T0> call) => calls += call ?? throw new ArgumentNullException(nameof(call));
+        public void Invoke(T0 arg0) => calls?.Invoke(arg0);
     }
 }
 
@@ -227,40 +191,19 @@ namespace UnityEngine.EventSystems
 {
     public abstract class UIBehaviour : MonoBehaviour
     {
-        protected virtual void Awake() { }
         protected virtual void OnEnable() { }
-        protected virtual void Start() { }
         protected virtual void OnDisable() { }
-        protected virtual void OnDestroy() { }
-        public virtual bool IsActive() => isActiveAndEnabled;
     }
 
-    public enum EventTriggerType
-    {
-        PointerEnter, PointerExit, PointerDown, PointerUp, PointerClick, Drag, Drop, Scroll, UpdateSelected,
-        Select, Deselect, Move, InitializePotentialDrag, BeginDrag, EndDrag, Submit, Cancel
-    }
+    public enum EventTriggerType { PointerEnter, PointerExit }
 
-    public class BaseEventData
-    {
-        public BaseEventData(EventSystem eventSystem) => this.eventSystem = eventSystem;
-        protected EventSystem eventSystem { get; }
-    }
+    public class BaseEventData { }
 
     public class EventSystem : UIBehaviour
     {
         static readonly List<EventSystem> enabledSystems = new();
 
-        public static EventSystem current
-        {
-            get
-            {
-                for (int index = enabledSystems.Count - 1; index >= 0; index--)
-                    if (enabledSystems[index] != null && enabledSystems[index].isActiveAndEnabled)
-                        return enabledSystems[index];
-                return null;
-            }
-        }
+        public static EventSystem current => enabledSystems.LastOrDefault(system => system != null && system.isActiveAndEnabled);
 
         public GameObject currentSelectedGameObject { get; private set; }
 
@@ -268,16 +211,11 @@ namespace UnityEngine.EventSystems
 
         protected override void OnEnable()
         {
-            base.OnEnable();
             enabledSystems.Remove(this);
             enabledSystems.Add(this);
         }
 
-        protected override void OnDisable()
-        {
-            enabledSystems.Remove(this);
-            base.OnDisable();
-        }
+        protected override void OnDisable() => enabledSystems.Remove(this);
     }
 
     public class EventTrigger : MonoBehaviour
@@ -286,18 +224,11 @@ namespace UnityEngine.EventSystems
 
         public class Entry
         {
-            public EventTriggerType eventID = EventTriggerType.PointerClick;
+            public EventTriggerType eventID;
             public TriggerEvent callback = new();
         }
 
-        public List<Entry> triggers { get; set; } = new();
-
-        internal void Execute(EventTriggerType type, BaseEventData eventData)
-        {
-            foreach (Entry entry in triggers.ToArray())
-                if (entry.eventID == type)
-                    entry.callback?.Invoke(eventData);
-        }
+        public List<Entry> triggers { get; } = new();
     }
 }
 
@@ -305,46 +236,25 @@ namespace UnityEngine.UI
 {
     public class VertexHelper
     {
-        internal readonly List<Vector3> positions = new();
-        internal readonly List<Color32> colors = new();
-        internal readonly List<Vector2> uvs = new();
+        internal readonly List<(Vector3 position, Color32 color, Vector2 uv0)> vertices = new();
         internal readonly List<int> indices = new();
 
-        public int currentVertCount => positions.Count;
-        public int currentIndexCount => indices.Count;
+        public int currentVertCount => vertices.Count;
 
         public void Clear()
         {
-            positions.Clear();
-            colors.Clear();
-            uvs.Clear();
+            vertices.Clear();
             indices.Clear();
         }
 
-        public void AddVert(Vector3 position, Color32 color, Vector2 uv0)
-        {
-            positions.Add(position);
-            colors.Add(color);
-            uvs.Add(uv0);
-        }
+        public void AddVert(Vector3 position, Color32 color, Vector2 uv0) => vertices.Add((position, color, uv0));
 
         public void AddTriangle(int idx0, int idx1, int idx2)
         {
             // Unity fails only when the mesh is filled; failing here points at the caller.
-            if ((uint)idx0 >= positions.Count || (uint)idx1 >= positions.Count || (uint)idx2 >= positions.Count)
-                throw new ArgumentOutOfRangeException(nameof(idx0), $"Triangle {idx0},{idx1},{idx2} past {positions.Count} vertices.");
+            if ((uint)idx0 >= vertices.Count || (uint)idx1 >= vertices.Count || (uint)idx2 >= vertices.Count)
+                throw new ArgumentOutOfRangeException(nameof(idx0), $"Triangle {idx0},{idx1},{idx2} past {vertices.Count} vertices.");
             indices.AddRange(new[] { idx0, idx1, idx2 });
-        }
-
-        internal void AddQuad(Rect area, Color32 color, Rect uv)
-        {
-            int first = currentVertCount;
-            AddVert(new Vector3(area.xMin, area.yMin, 0f), color, new Vector2(uv.xMin, uv.yMin));
-            AddVert(new Vector3(area.xMin, area.yMax, 0f), color, new Vector2(uv.xMin, uv.yMax));
-            AddVert(new Vector3(area.xMax, area.yMax, 0f), color, new Vector2(uv.xMax, uv.yMax));
-            AddVert(new Vector3(area.xMax, area.yMin, 0f), color, new Vector2(uv.xMax, uv.yMin));
-            AddTriangle(first, first + 1, first + 2);
-            AddTriangle(first + 2, first + 3, first);
         }
     }
 
@@ -358,63 +268,42 @@ namespace UnityEngine.UI
         // The mesh of the last rebuild; null while disabled, as the canvas then draws nothing.
         internal VertexHelper builtMesh { get; private set; }
 
-        public virtual Color color
-        {
-            get => colorValue;
-            set
-            {
-                if (colorValue.Equals(value))
-                    return;
-                colorValue = value;
-                SetVerticesDirty();
-            }
-        }
-
+        public virtual Color color { get => colorValue; set => Change(ref colorValue, value); }
         public virtual bool raycastTarget { get; set; } = true;
         public RectTransform rectTransform => transform as RectTransform;
 
-        public Canvas canvas
-        {
-            get
-            {
-                for (Transform node = transform; node != null; node = node.parent)
-                {
-                    var found = node.gameObject.GetComponent<Canvas>();
-                    if (found != null && found.enabled)
-                        return found;
-                }
-                return null;
-            }
-        }
+        public Canvas canvas => RectTransformUtility.Lineage(transform).Select(node => node.GetComponent<Canvas>())
+            .FirstOrDefault(found => found != null && found.enabled);
 
         public virtual void SetVerticesDirty() => verticesDirty = true;
-        public virtual void SetAllDirty() => SetVerticesDirty();
         public Rect GetPixelAdjustedRect() => rectTransform != null ? rectTransform.rect : default;
 
+        internal void Change<T>(ref T field, T value)
+        {
+            if (Equals(field, value))
+                return;
+            field = value;
+            SetVerticesDirty();
+        }
+
+        // One quad over the rect, mapped to a raw image's uvRect; text draws as that quad too, as
+        // nothing reads its glyphs.
         protected virtual void OnPopulateMesh(VertexHelper vh)
         {
+            Rect area = GetPixelAdjustedRect(), uv = this is RawImage image ? image.uvRect : new Rect(0f, 0f, 1f, 1f);
             vh.Clear();
-            vh.AddQuad(GetPixelAdjustedRect(), color, new Rect(0f, 0f, 1f, 1f));
+            foreach ((bool right, bool top) in new[] { (false, false), (false, true), (true, true), (true, false) })
+                vh.AddVert(new Vector3(right ? area.xMax : area.xMin, top ? area.yMax : area.yMin, 0f), color,
+                    new Vector2(right ? uv.xMax : uv.xMin, top ? uv.yMax : uv.yMin));
+            vh.AddTriangle(0, 1, 2);
+            vh.AddTriangle(2, 3, 0);
         }
 
-        protected override void OnEnable()
-        {
-            base.OnEnable();
-            SetAllDirty();
-        }
+        protected override void OnEnable() => SetVerticesDirty();
+        protected override void OnDisable() => builtMesh = null;
 
-        protected override void OnDisable()
-        {
-            builtMesh = null;
-            base.OnDisable();
-        }
-
-        // Layout first, then the mesh, as Unity's canvas update does before rendering.
         internal override void EngineEndOfFrame(float deltaTime)
         {
-            var fitter = gameObject.GetComponent<ContentSizeFitter>();
-            if (fitter != null && fitter.isActiveAndEnabled)
-                fitter.Fit();
             Rect area = GetPixelAdjustedRect();
             if (!verticesDirty && builtMesh != null && builtRect.Equals(area))
                 return;
@@ -435,88 +324,38 @@ namespace UnityEngine.UI
         Rect uvRectValue = new(0f, 0f, 1f, 1f);
 
         public Texture texture { get; set; }
-        public Rect uvRect { get => uvRectValue; set { if (uvRectValue.Equals(value)) return; uvRectValue = value; SetVerticesDirty(); } }
-
-        protected override void OnPopulateMesh(VertexHelper vh)
-        {
-            vh.Clear();
-            vh.AddQuad(GetPixelAdjustedRect(), color, uvRect);
-        }
+        public Rect uvRect { get => uvRectValue; set => Change(ref uvRectValue, value); }
     }
 
-    [Serializable]
     public struct ColorBlock
     {
-        public Color normalColor { get; set; }
         public Color highlightedColor { get; set; }
-        public Color pressedColor { get; set; }
         public Color selectedColor { get; set; }
-        public Color disabledColor { get; set; }
-        public float colorMultiplier { get; set; }
-        public float fadeDuration { get; set; }
 
         public static ColorBlock defaultColorBlock => new()
         {
-            normalColor = new Color(1f, 1f, 1f, 1f),
             highlightedColor = new Color(0.9607843f, 0.9607843f, 0.9607843f, 1f),
-            pressedColor = new Color(0.7843137f, 0.7843137f, 0.7843137f, 1f),
-            selectedColor = new Color(0.9607843f, 0.9607843f, 0.9607843f, 1f),
-            disabledColor = new Color(0.7843137f, 0.7843137f, 0.7843137f, 0.5019608f),
-            colorMultiplier = 1f,
-            fadeDuration = 0.1f
+            selectedColor = new Color(0.9607843f, 0.9607843f, 0.9607843f, 1f)
         };
     }
 
-    public class Selectable : UIBehaviour
-    {
-        public bool interactable { get; set; } = true;
-        public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
-
-        public virtual bool IsInteractable()
-        {
-            if (!interactable)
-                return false;
-            for (Transform node = transform; node != null; node = node.parent)
-                if (node.gameObject.components.OfType<CanvasGroup>().Any(group => group.enabled && !group.interactable))
-                    return false;
-            return true;
-        }
-    }
-
-    public class Button : Selectable
+    public class Button : UIBehaviour
     {
         public class ButtonClickedEvent : UnityEvent { }
 
-        public ButtonClickedEvent onClick { get; set; } = new();
+        public ButtonClickedEvent onClick { get; } = new();
+        public bool interactable { get; set; } = true;
+        public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
 
-        internal void Press()
-        {
-            if (IsActive() && IsInteractable())
-                onClick.Invoke();
-        }
+        public bool IsInteractable() => interactable && !RectTransformUtility.Lineage(transform)
+            .Any(node => node.components.OfType<CanvasGroup>().Any(group => group.enabled && !group.interactable));
     }
 
     public class ContentSizeFitter : UIBehaviour
     {
-        public enum FitMode { Unconstrained, MinSize, PreferredSize }
+        public enum FitMode { Unconstrained, PreferredSize }
 
         public FitMode horizontalFit { get; set; } = FitMode.Unconstrained;
-        public FitMode verticalFit { get; set; } = FitMode.Unconstrained;
-
-        internal override void EngineEndOfFrame(float deltaTime) => Fit();
-
-        internal void Fit()
-        {
-            var text = gameObject.GetComponent<TMP_Text>();
-            var rect = transform as RectTransform;
-            if (text == null || rect == null)
-                return;
-            // TMP reports a minimum size of zero; the preferred size comes from the text.
-            if (horizontalFit != FitMode.Unconstrained)
-                rect.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, horizontalFit == FitMode.PreferredSize ? text.preferredWidth : 0f);
-            if (verticalFit != FitMode.Unconstrained)
-                rect.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, verticalFit == FitMode.PreferredSize ? text.preferredHeight : 0f);
-        }
     }
 }
 
@@ -524,14 +363,7 @@ namespace TMPro
 {
     public class TMP_FontAsset : UnityEngine.Object { }
 
-    // Low byte: horizontal alignment; second byte: vertical, as in TextMeshPro.
-    public enum TextAlignmentOptions
-    {
-        TopLeft = 0x101, Top = 0x102, TopRight = 0x104,
-        Left = 0x201, Center = 0x202, Right = 0x204,
-        BottomLeft = 0x401, Bottom = 0x402, BottomRight = 0x404,
-        CenterGeoAligned = 0x220
-    }
+    public enum TextAlignmentOptions { TopLeft, CenterGeoAligned }
 
     public enum TextWrappingModes { NoWrap, Normal }
 
@@ -540,35 +372,22 @@ namespace TMPro
         // Estimated advance of one character, as a fraction of the font size.
         const float Advance = 0.55f;
         string textValue = "";
-        float fontSizeValue = 36f;
 
-        public virtual string text { get => textValue; set { if (textValue != value) { textValue = value ?? ""; SetVerticesDirty(); } } }
-        public float fontSize { get => fontSizeValue; set { fontSizeValue = value; SetVerticesDirty(); } }
+        public virtual string text { get => textValue; set => textValue = value ?? ""; }
+        public float fontSize { get; set; } = 36f;
         public TMP_FontAsset font { get; set; }
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
         public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
         public bool enableAutoSizing { get; set; }
-        public float preferredWidth => Lines.Max(line => line.Length) * fontSize * Advance;
-        public float preferredHeight => Lines.Length * fontSize;
-        string[] Lines => text.Split('\n');
+        public float preferredWidth => text.Split('\n').Max(line => line.Length) * fontSize * Advance;
 
-        // One quad per visible character on its line, placed by the alignment.
-        protected override void OnPopulateMesh(VertexHelper vh)
+        // Layout first, then the mesh, as Unity's canvas update does before rendering.
+        internal override void EngineEndOfFrame(float deltaTime)
         {
-            vh.Clear();
-            Rect area = GetPixelAdjustedRect();
-            string[] lines = Lines;
-            float advance = fontSize * Advance, height = lines.Length * fontSize;
-            int horizontal = (int)alignment & 0xFF, vertical = (int)alignment & 0xFF00;
-            float top = vertical == 0x100 ? area.yMax : vertical == 0x400 ? area.yMin + height : area.center.y + height * 0.5f;
-            for (int row = 0; row < lines.Length; row++)
-            {
-                float width = lines[row].Length * advance;
-                float left = horizontal == 0x1 ? area.xMin : horizontal == 0x4 ? area.xMax - width : area.center.x - width * 0.5f;
-                for (int index = 0; index < lines[row].Length; index++)
-                    if (!char.IsWhiteSpace(lines[row][index]))
-                        vh.AddQuad(new Rect(left + index * advance, top - (row + 1) * fontSize, advance, fontSize), color, new Rect(0f, 0f, 1f, 1f));
-            }
+            if (GetComponent<ContentSizeFitter>() is ContentSizeFitter fitter && fitter != null && fitter.isActiveAndEnabled
+                && fitter.horizontalFit == ContentSizeFitter.FitMode.PreferredSize)
+                rectTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, preferredWidth);
+            base.EngineEndOfFrame(deltaTime);
         }
     }
 
