@@ -9,10 +9,6 @@ namespace UnityEngine.Audio
 {
     public class AudioMixerGroup : Object
     {
-        internal AudioMixerGroup(string name)
-        {
-            this.name = name;
-        }
     }
 }
 
@@ -20,23 +16,17 @@ namespace UnityEngine
 {
     public sealed class AudioClip : Object
     {
-        private readonly int samples;
-        private readonly int frequency;
-
-        private AudioClip(string name, int samples, int frequency)
+        private AudioClip(string name, float length)
         {
             this.name = name;
-            this.samples = samples;
-            this.frequency = frequency;
+            this.length = length;
         }
 
-        public float length => frequency > 0 ? (float)samples / frequency : 0f;
+        public float length { get; }
 
         // Channels and streaming do not change how long a clip plays.
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
-        {
-            return new AudioClip(name, lengthSamples, frequency);
-        }
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
+            new(name, frequency > 0 ? (float)lengthSamples / frequency : 0f);
     }
 
     public sealed class AudioListener : Behaviour
@@ -46,31 +36,18 @@ namespace UnityEngine
 
     public sealed class AudioSource : Behaviour
     {
-        private float volumeValue = 1f;
-        private float spatialBlendValue;
         // Play state is not copied by Instantiate: a copy starts silent.
-        [NonSerialized] private readonly List<float> oneShotsLeft = new List<float>();
+        [NonSerialized] private readonly List<float> oneShotsLeft = new();
         [NonSerialized] private float position;
-        [NonSerialized] private bool playing;
 
         public AudioClip clip { get; set; }
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
         public bool playOnAwake { get; set; } = true;
         public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
-        public bool isPlaying => playing;
-
-        public float volume
-        {
-            get => volumeValue;
-            set => volumeValue = Mathf.Clamp01(value);
-        }
-
-        public float spatialBlend
-        {
-            get => spatialBlendValue;
-            set => spatialBlendValue = Mathf.Clamp01(value);
-        }
+        [field: NonSerialized] public bool isPlaying { get; private set; }
+        public float volume { get; set => field = Mathf.Clamp01(value); } = 1f;
+        public float spatialBlend { get; set => field = Mathf.Clamp01(value); }
 
         public void Play()
         {
@@ -80,13 +57,13 @@ namespace UnityEngine
             }
             // Playing again restarts the clip from the beginning.
             position = 0f;
-            playing = true;
+            isPlaying = true;
             Announce(clip, volume);
         }
 
         public void Stop()
         {
-            playing = false;
+            isPlaying = false;
             position = 0f;
         }
 
@@ -100,10 +77,8 @@ namespace UnityEngine
             Announce(clip, volume * volumeScale);
         }
 
-        private static void Announce(AudioClip sound, float level)
-        {
+        private static void Announce(AudioClip sound, float level) =>
             Engine.Output.WriteLine("sound " + sound.name + " at " + level.ToString("0.###", CultureInfo.InvariantCulture));
-        }
 
         private void OnEnable()
         {
@@ -135,7 +110,7 @@ namespace UnityEngine
                     oneShotsLeft.RemoveAt(index);
                 }
             }
-            if (!playing)
+            if (!isPlaying)
             {
                 return;
             }

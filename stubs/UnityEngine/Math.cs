@@ -3,7 +3,6 @@
 // Unity's conventions hold: left-handed, Y up, Z forward, angles in degrees.
 using System;
 using System.Globalization;
-using System.Linq;
 
 namespace UnityEngine;
 
@@ -21,29 +20,16 @@ public struct Vector2
     public float magnitude => MathF.Sqrt(sqrMagnitude);
     public Vector2 normalized => magnitude > 1e-5f ? this / magnitude : zero;
 
-    public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
     public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
-    public static Vector2 Scale(Vector2 a, Vector2 b) => new(a.x * b.x, a.y * b.y);
     public static Vector2 Lerp(Vector2 a, Vector2 b, float t) => a + (b - a) * Mathf.Clamp01(t);
     public static Vector2 ClampMagnitude(Vector2 v, float maxLength) => v.sqrMagnitude > maxLength * maxLength ? v.normalized * maxLength : v;
 
     public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
     public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
-    public static Vector2 operator -(Vector2 a) => new(-a.x, -a.y);
-    public static Vector2 operator *(Vector2 a, Vector2 b) => new(a.x * b.x, a.y * b.y);
-    public static Vector2 operator /(Vector2 a, Vector2 b) => new(a.x / b.x, a.y / b.y);
     public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
-    public static Vector2 operator *(float d, Vector2 a) => new(a.x * d, a.y * d);
     public static Vector2 operator /(Vector2 a, float d) => new(a.x / d, a.y / d);
-    // Unity compares vectors approximately: equal when they differ by less than 1e-5.
-    public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 1e-10f;
-    public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
     public static implicit operator Vector3(Vector2 v) => new(v.x, v.y, 0f);
     public static implicit operator Vector2(Vector3 v) => new(v.x, v.y);
-
-    public override bool Equals(object other) => other is Vector2 v && x.Equals(v.x) && y.Equals(v.y);
-    public override int GetHashCode() => HashCode.Combine(x, y);
-    public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2})", x, y);
 }
 
 public struct Vector3
@@ -62,22 +48,17 @@ public struct Vector3
     public static Vector3 forward => new(0f, 0f, 1f);
     public float sqrMagnitude => x * x + y * y + z * z;
     public float magnitude => MathF.Sqrt(sqrMagnitude);
-    public Vector3 normalized => Normalize(this);
+    public Vector3 normalized => magnitude > 1e-5f ? this / magnitude : zero;
 
-    public void Normalize() => this = Normalize(this);
-    public void Scale(Vector3 scale) => this = Scale(this, scale);
-    public static Vector3 Normalize(Vector3 v) => v.magnitude > 1e-5f ? v / v.magnitude : zero;
     public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
     public static Vector3 Cross(Vector3 a, Vector3 b) => new(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
     public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
     public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
     public static Vector3 Min(Vector3 a, Vector3 b) => new(MathF.Min(a.x, b.x), MathF.Min(a.y, b.y), MathF.Min(a.z, b.z));
     public static Vector3 Max(Vector3 a, Vector3 b) => new(MathF.Max(a.x, b.x), MathF.Max(a.y, b.y), MathF.Max(a.z, b.z));
-    public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
-    public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t) => a + (b - a) * t;
-    public static Vector3 Project(Vector3 v, Vector3 onNormal) =>
-        Dot(onNormal, onNormal) < Mathf.Epsilon ? zero : onNormal * (Dot(v, onNormal) / Dot(onNormal, onNormal));
-    public static Vector3 ProjectOnPlane(Vector3 v, Vector3 planeNormal) => v - Project(v, planeNormal);
+    public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Mathf.Clamp01(t);
+    public static Vector3 ProjectOnPlane(Vector3 v, Vector3 planeNormal) =>
+        Dot(planeNormal, planeNormal) < Mathf.Epsilon ? v : v - planeNormal * (Dot(v, planeNormal) / Dot(planeNormal, planeNormal));
 
     public static Vector3 MoveTowards(Vector3 current, Vector3 target, float maxDistanceDelta)
     {
@@ -86,24 +67,18 @@ public struct Vector3
         return distance == 0f || (maxDistanceDelta >= 0f && distance <= maxDistanceDelta) ? target : current + toTarget / distance * maxDistanceDelta;
     }
 
-    public static float Angle(Vector3 from, Vector3 to)
-    {
-        float denominator = MathF.Sqrt(from.sqrMagnitude * to.sqrMagnitude);
-        return denominator < 1e-15f ? 0f : MathF.Acos(Mathf.Clamp(Dot(from, to) / denominator, -1f, 1f)) * Mathf.Rad2Deg;
-    }
-
     public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
     public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
     public static Vector3 operator -(Vector3 a) => new(-a.x, -a.y, -a.z);
     public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
     public static Vector3 operator *(float d, Vector3 a) => new(a.x * d, a.y * d, a.z * d);
     public static Vector3 operator /(Vector3 a, float d) => new(a.x / d, a.y / d, a.z / d);
+    // Unity compares vectors approximately: equal when they differ by less than 1e-5.
     public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 1e-10f;
     public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
 
     public override bool Equals(object other) => other is Vector3 v && x.Equals(v.x) && y.Equals(v.y) && z.Equals(v.z);
     public override int GetHashCode() => HashCode.Combine(x, y, z);
-    public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2}, {2:F2})", x, y, z);
 }
 
 public struct Vector4
@@ -112,19 +87,7 @@ public struct Vector4
 
     public Vector4(float x, float y, float z, float w) => (this.x, this.y, this.z, this.w) = (x, y, z, w);
 
-    public static Vector4 zero => new(0f, 0f, 0f, 0f);
-    public float sqrMagnitude => x * x + y * y + z * z + w * w;
-
-    public static Vector4 operator -(Vector4 a, Vector4 b) => new(a.x - b.x, a.y - b.y, a.z - b.z, a.w - b.w);
-    public static bool operator ==(Vector4 a, Vector4 b) => (a - b).sqrMagnitude < 1e-10f;
-    public static bool operator !=(Vector4 a, Vector4 b) => !(a == b);
     public static implicit operator Vector4(Vector3 v) => new(v.x, v.y, v.z, 0f);
-    public static implicit operator Vector3(Vector4 v) => new(v.x, v.y, v.z);
-    public static implicit operator Vector4(Vector2 v) => new(v.x, v.y, 0f, 0f);
-    public static implicit operator Vector2(Vector4 v) => new(v.x, v.y);
-
-    public override bool Equals(object other) => other is Vector4 v && x.Equals(v.x) && y.Equals(v.y) && z.Equals(v.z) && w.Equals(v.w);
-    public override int GetHashCode() => HashCode.Combine(x, y, z, w);
 }
 
 public struct Quaternion
@@ -134,7 +97,6 @@ public struct Quaternion
     public Quaternion(float x, float y, float z, float w) => (this.x, this.y, this.z, this.w) = (x, y, z, w);
 
     public static Quaternion identity => new(0f, 0f, 0f, 1f);
-    public Quaternion normalized => Normalize(this);
 
     public Vector3 eulerAngles
     {
@@ -157,7 +119,6 @@ public struct Quaternion
             }
             return new Vector3(Wrap(pitch), Wrap(yaw), Wrap(roll));
         }
-        set => this = Euler(value);
     }
 
     private static float Wrap(double radians)
@@ -183,12 +144,6 @@ public struct Quaternion
     public static Quaternion Normalize(Quaternion q) => Dot(q, q) < Mathf.Epsilon ? identity : Scaled(q, 1f / MathF.Sqrt(Dot(q, q)));
     private static Quaternion Scaled(Quaternion q, float s) => new(q.x * s, q.y * s, q.z * s, q.w * s);
 
-    public static float Angle(Quaternion a, Quaternion b)
-    {
-        float dot = MathF.Min(MathF.Abs(Dot(a, b)), 1f);
-        return dot > 0.999999f ? 0f : MathF.Acos(dot) * 2f * Mathf.Rad2Deg;
-    }
-
     public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
 
     public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
@@ -205,7 +160,7 @@ public struct Quaternion
 
     // The rotation whose matrix has these orthonormal columns. System.Numerics multiplies row
     // vectors, so each axis goes in as a row; its quaternions follow the same (x, y, z, w) math.
-    internal static Quaternion FromAxes(Vector3 xAxis, Vector3 yAxis, Vector3 zAxis)
+    private static Quaternion FromAxes(Vector3 xAxis, Vector3 yAxis, Vector3 zAxis)
     {
         var q = System.Numerics.Quaternion.CreateFromRotationMatrix(new System.Numerics.Matrix4x4(
             xAxis.x, xAxis.y, xAxis.z, 0f, yAxis.x, yAxis.y, yAxis.z, 0f, zAxis.x, zAxis.y, zAxis.z, 0f, 0f, 0f, 0f, 1f));
@@ -226,29 +181,26 @@ public struct Quaternion
         return Normalize(new Quaternion(cross.x, cross.y, cross.z, 1f + dot));
     }
 
-    public static Quaternion Slerp(Quaternion a, Quaternion b, float t) => SlerpUnclamped(a, b, Mathf.Clamp01(t));
-
-    public static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t)
-    {
-        float dot = Dot(a, b);
-        // q and -q are the same rotation; the one on a's side gives the shorter arc.
-        b = dot < 0f ? Scaled(b, -1f) : b;
-        dot = MathF.Abs(dot);
-        float weightA = 1f - t, weightB = t;
-        if (dot < 0.9995f)
-        {
-            float theta = MathF.Acos(dot), sin = MathF.Sin(theta);
-            weightA = MathF.Sin((1f - t) * theta) / sin;
-            weightB = MathF.Sin(t * theta) / sin;
-        }
-        return Normalize(new Quaternion(a.x * weightA + b.x * weightB, a.y * weightA + b.y * weightB,
-            a.z * weightA + b.z * weightB, a.w * weightA + b.w * weightB));
-    }
-
     public static Quaternion RotateTowards(Quaternion from, Quaternion to, float maxDegreesDelta)
     {
-        float angle = Angle(from, to);
-        return angle == 0f ? to : SlerpUnclamped(from, to, MathF.Min(1f, maxDegreesDelta / angle));
+        float dot = Dot(from, to), cosine = MathF.Min(MathF.Abs(dot), 1f);
+        if (cosine > 0.999999f)
+        {
+            return to;
+        }
+        // Slerp by the share of the angle allowed; q and -q are the same rotation, and the one
+        // on from's side gives the shorter arc.
+        float theta = MathF.Acos(cosine), t = MathF.Min(1f, maxDegreesDelta / (theta * 2f * Mathf.Rad2Deg));
+        Quaternion end = dot < 0f ? Scaled(to, -1f) : to;
+        float weightFrom = 1f - t, weightTo = t;
+        if (cosine < 0.9995f)
+        {
+            float sin = MathF.Sin(theta);
+            weightFrom = MathF.Sin((1f - t) * theta) / sin;
+            weightTo = MathF.Sin(t * theta) / sin;
+        }
+        return Normalize(new Quaternion(from.x * weightFrom + end.x * weightTo, from.y * weightFrom + end.y * weightTo,
+            from.z * weightFrom + end.z * weightTo, from.w * weightFrom + end.w * weightTo));
     }
 
     public static Quaternion operator *(Quaternion a, Quaternion b) => new(
@@ -262,15 +214,9 @@ public struct Quaternion
         Vector3 axis = new(q.x, q.y, q.z), twice = 2f * Vector3.Cross(axis, v);
         return v + q.w * twice + Vector3.Cross(axis, twice);
     }
-
-    public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 0.999999f;
-    public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
-
-    public override bool Equals(object other) => other is Quaternion q && x.Equals(q.x) && y.Equals(q.y) && z.Equals(q.z) && w.Equals(q.w);
-    public override int GetHashCode() => HashCode.Combine(x, y, z, w);
 }
 
-// Column vectors as in Unity: mRC is row R, column C, and MultiplyPoint computes M * (p, 1).
+// Column vectors as in Unity: mRC is row R, column C, and MultiplyPoint3x4 computes M * (p, 1).
 public struct Matrix4x4
 {
     public float m00, m10, m20, m30, m01, m11, m21, m31, m02, m12, m22, m32, m03, m13, m23, m33;
@@ -283,17 +229,7 @@ public struct Matrix4x4
         (m03, m13, m23, m33) = (column3.x, column3.y, column3.z, column3.w);
     }
 
-    public static Matrix4x4 zero => default;
     public static Matrix4x4 identity => new() { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
-
-    public Vector4 GetColumn(int index) => index switch
-    {
-        0 => new Vector4(m00, m10, m20, m30),
-        1 => new Vector4(m01, m11, m21, m31),
-        2 => new Vector4(m02, m12, m22, m32),
-        3 => new Vector4(m03, m13, m23, m33),
-        _ => throw new IndexOutOfRangeException("Invalid column index!"),
-    };
 
     // System.Numerics Mij holds row i-1, column j-1; product and inverse are plain matrix
     // algebra, so its row-vector habit does not matter.
@@ -303,25 +239,10 @@ public struct Matrix4x4
         new Vector4(n.M12, n.M22, n.M32, n.M42), new Vector4(n.M13, n.M23, n.M33, n.M43), new Vector4(n.M14, n.M24, n.M34, n.M44));
 
     // Unity gives the zero matrix for a singular one.
-    public Matrix4x4 inverse => System.Numerics.Matrix4x4.Invert(ToNumerics(), out var result) ? FromNumerics(result) : zero;
-    public Vector3 lossyScale => new(((Vector3)GetColumn(0)).magnitude, ((Vector3)GetColumn(1)).magnitude, ((Vector3)GetColumn(2)).magnitude);
+    public Matrix4x4 inverse => System.Numerics.Matrix4x4.Invert(ToNumerics(), out var result) ? FromNumerics(result) : default;
 
-    public Quaternion rotation
-    {
-        get
-        {
-            Vector3 xAxis = ((Vector3)GetColumn(0)).normalized, yAxis = ((Vector3)GetColumn(1)).normalized, zAxis = ((Vector3)GetColumn(2)).normalized;
-            return xAxis == Vector3.zero || yAxis == Vector3.zero || zAxis == Vector3.zero ? Quaternion.identity : Quaternion.FromAxes(xAxis, yAxis, zAxis);
-        }
-    }
-
-    public Vector3 MultiplyPoint(Vector3 point) => MultiplyPoint3x4(point) / (m30 * point.x + m31 * point.y + m32 * point.z + m33);
     public Vector3 MultiplyPoint3x4(Vector3 point) => MultiplyVector(point) + new Vector3(m03, m13, m23);
     public Vector3 MultiplyVector(Vector3 v) => new(m00 * v.x + m01 * v.y + m02 * v.z, m10 * v.x + m11 * v.y + m12 * v.z, m20 * v.x + m21 * v.y + m22 * v.z);
-
-    public static Matrix4x4 Translate(Vector3 position) => TRS(position, Quaternion.identity, Vector3.one);
-    public static Matrix4x4 Rotate(Quaternion q) => TRS(Vector3.zero, q, Vector3.one);
-    public static Matrix4x4 Scale(Vector3 scale) => TRS(Vector3.zero, Quaternion.identity, scale);
 
     public static Matrix4x4 TRS(Vector3 position, Quaternion rotation, Vector3 scale)
     {
@@ -330,37 +251,24 @@ public struct Matrix4x4
         return new Matrix4x4(rotation * Vector3.right * scale.x, rotation * Vector3.up * scale.y, rotation * Vector3.forward * scale.z, position4);
     }
 
-    // OpenGL style as Unity builds it: view space looks down -Z and depth maps to -1..1.
-    public static Matrix4x4 Perspective(float fov, float aspect, float zNear, float zFar)
-    {
-        float focal = 1f / MathF.Tan(fov * Mathf.Deg2Rad * 0.5f);
-        return new Matrix4x4 { m00 = focal / aspect, m11 = focal, m22 = (zFar + zNear) / (zNear - zFar), m23 = 2f * zFar * zNear / (zNear - zFar), m32 = -1f };
-    }
-
     public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b) => FromNumerics(a.ToNumerics() * b.ToNumerics());
 }
 
 public static class Mathf
 {
     public const float PI = MathF.PI;
-    public const float Infinity = float.PositiveInfinity;
     public const float Deg2Rad = MathF.PI / 180f;
     public const float Rad2Deg = 180f / MathF.PI;
     public static readonly float Epsilon = float.Epsilon;
 
     public static float Abs(float f) => MathF.Abs(f);
-    public static int Abs(int value) => Math.Abs(value);
     public static float Min(float a, float b) => a < b ? a : b;
     public static int Min(int a, int b) => a < b ? a : b;
-    public static float Min(params float[] values) => values.Length == 0 ? 0f : values.Min();
     public static float Max(float a, float b) => a > b ? a : b;
-    public static int Max(int a, int b) => a > b ? a : b;
-    public static float Max(params float[] values) => values.Length == 0 ? 0f : values.Max();
     public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
     public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
     public static float Clamp01(float value) => Clamp(value, 0f, 1f);
     public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-    public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
     public static float InverseLerp(float a, float b, float value) => a != b ? Clamp01((value - a) / (b - a)) : 0f;
     public static float MoveTowards(float current, float target, float maxDelta) =>
         MathF.Abs(target - current) <= maxDelta ? target : current + Sign(target - current) * maxDelta;
@@ -384,16 +292,12 @@ public static class Mathf
     public static float Cos(float f) => MathF.Cos(f);
     public static float Tan(float f) => MathF.Tan(f);
     public static float Asin(float f) => MathF.Asin(f);
-    public static float Acos(float f) => MathF.Acos(f);
     public static float Atan(float f) => MathF.Atan(f);
     public static float Atan2(float y, float x) => MathF.Atan2(y, x);
     public static float Sqrt(float f) => MathF.Sqrt(f);
     public static float Exp(float power) => MathF.Exp(power);
-    public static float Pow(float f, float p) => MathF.Pow(f, p);
     // Unity's Sign counts zero as positive.
     public static float Sign(float f) => f >= 0f ? 1f : -1f;
-    public static float Floor(float f) => MathF.Floor(f);
-    public static float Round(float f) => MathF.Round(f);
     public static int FloorToInt(float f) => (int)MathF.Floor(f);
     public static int CeilToInt(float f) => (int)MathF.Ceiling(f);
     public static int RoundToInt(float f) => (int)MathF.Round(f);
@@ -411,26 +315,9 @@ public struct Color
     public static Color black => new(0f, 0f, 0f);
     public static Color white => new(1f, 1f, 1f);
     public static Color clear => new(0f, 0f, 0f, 0f);
-    public static Color red => new(1f, 0f, 0f);
-    public static Color green => new(0f, 1f, 0f);
-    public static Color blue => new(0f, 0f, 1f);
     public static Color yellow => new(1f, 0.92156863f, 0.015686275f);
     public static Color cyan => new(0f, 1f, 1f);
     public static Color gray => new(0.5f, 0.5f, 0.5f);
-
-    public static Color Lerp(Color a, Color b, float t)
-    {
-        t = Mathf.Clamp01(t);
-        return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
-    }
-
-    public static Color operator *(Color a, Color b) => new(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a);
-    public static Color operator *(Color a, float f) => new(a.r * f, a.g * f, a.b * f, a.a * f);
-    public static Color operator *(float f, Color a) => a * f;
-    public static bool operator ==(Color a, Color b) => (Vector4)a == (Vector4)b;
-    public static bool operator !=(Color a, Color b) => !(a == b);
-    public static implicit operator Vector4(Color c) => new(c.r, c.g, c.b, c.a);
-    public static implicit operator Color(Vector4 v) => new(v.x, v.y, v.z, v.w);
 
     public override bool Equals(object other) => other is Color c && r.Equals(c.r) && g.Equals(c.g) && b.Equals(c.b) && a.Equals(c.a);
     public override int GetHashCode() => HashCode.Combine(r, g, b, a);
@@ -445,7 +332,6 @@ public struct Color32
 
     private static byte ToByte(float channel) => (byte)MathF.Round(Mathf.Clamp01(channel) * 255f);
     public static implicit operator Color32(Color c) => new(ToByte(c.r), ToByte(c.g), ToByte(c.b), ToByte(c.a));
-    public static implicit operator Color(Color32 c) => new(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
 }
 
 public struct Rect
@@ -457,57 +343,39 @@ public struct Rect
     {
     }
 
-    public static Rect zero => new(0f, 0f, 0f, 0f);
-    public Vector2 position { get => new(x, y); set => (x, y) = (value.x, value.y); }
-    public Vector2 size { get => new(width, height); set => (width, height) = (value.x, value.y); }
-    public Vector2 center { get => new(x + width * 0.5f, y + height * 0.5f); set => (x, y) = (value.x - width * 0.5f, value.y - height * 0.5f); }
-    // Moving a min edge keeps the max edge where it was, as in Unity.
-    public float xMin { get => x; set => (x, width) = (value, width + x - value); }
-    public float yMin { get => y; set => (y, height) = (value, height + y - value); }
-    public float xMax { get => x + width; set => width = value - x; }
-    public float yMax { get => y + height; set => height = value - y; }
-    public Vector2 min => new(xMin, yMin);
-    public Vector2 max => new(xMax, yMax);
+    public Vector2 center => new(x + width * 0.5f, y + height * 0.5f);
+    public float xMin => x;
+    public float yMin => y;
+    public float xMax => x + width;
+    public float yMax => y + height;
 
-    public bool Contains(Vector2 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
-    public bool Contains(Vector3 point) => Contains((Vector2)point);
+    public bool Contains(Vector3 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
 
-    public static bool operator ==(Rect a, Rect b) => a.Equals(b);
-    public static bool operator !=(Rect a, Rect b) => !a.Equals(b);
     public override bool Equals(object other) => other is Rect o && x.Equals(o.x) && y.Equals(o.y) && width.Equals(o.width) && height.Equals(o.height);
     public override int GetHashCode() => HashCode.Combine(x, y, width, height);
 }
 
 public struct Ray
 {
-    private Vector3 unitDirection;
+    public Ray(Vector3 origin, Vector3 direction) => (this.origin, this.direction) = (origin, direction.normalized);
 
-    public Ray(Vector3 origin, Vector3 direction) => (this.origin, unitDirection) = (origin, direction.normalized);
-
-    public Vector3 origin { get; set; }
-    public Vector3 direction { get => unitDirection; set => unitDirection = value.normalized; }
-    public Vector3 GetPoint(float distance) => origin + unitDirection * distance;
+    public Vector3 origin { get; }
+    public Vector3 direction { get; }
 }
 
 public struct Bounds
 {
     public Bounds(Vector3 center, Vector3 size) => (this.center, extents) = (center, size * 0.5f);
 
-    public Vector3 center { get; set; }
-    public Vector3 extents { get; set; }
-    public Vector3 size { get => extents * 2f; set => extents = value * 0.5f; }
-    public Vector3 min { get => center - extents; set => SetMinMax(value, max); }
-    public Vector3 max { get => center + extents; set => SetMinMax(min, value); }
+    public Vector3 center { get; }
+    public Vector3 extents { get; }
+    public Vector3 size => extents * 2f;
+    public Vector3 min => center - extents;
+    public Vector3 max => center + extents;
 
-    public void SetMinMax(Vector3 min, Vector3 max) => (center, extents) = ((min + max) * 0.5f, (max - min) * 0.5f);
-    public void Encapsulate(Vector3 point) => SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
-    public void Encapsulate(Bounds bounds) => SetMinMax(Vector3.Min(min, bounds.min), Vector3.Max(max, bounds.max));
-    public Vector3 ClosestPoint(Vector3 point) => Vector3.Min(Vector3.Max(point, min), max);
-    public float SqrDistance(Vector3 point) => (ClosestPoint(point) - point).sqrMagnitude;
+    public float SqrDistance(Vector3 point) => (Vector3.Min(Vector3.Max(point, min), max) - point).sqrMagnitude;
     public bool Contains(Vector3 point) => Inside(min, point) && Inside(point, max);
-    public bool Intersects(Bounds other) => Inside(min, other.max) && Inside(other.min, max);
     private static bool Inside(Vector3 low, Vector3 high) => low.x <= high.x && low.y <= high.y && low.z <= high.z;
-    public bool IntersectRay(Ray ray) => IntersectRay(ray, out _);
 
     // Slab test; a ray starting inside the box reports distance 0.
     public bool IntersectRay(Ray ray, out float distance)
@@ -540,9 +408,4 @@ public struct Bounds
         distance = MathF.Max(near, 0f);
         return true;
     }
-
-    public static bool operator ==(Bounds a, Bounds b) => a.center == b.center && a.extents == b.extents;
-    public static bool operator !=(Bounds a, Bounds b) => !(a == b);
-    public override bool Equals(object other) => other is Bounds o && center.Equals(o.center) && extents.Equals(o.extents);
-    public override int GetHashCode() => HashCode.Combine(center, extents);
 }

@@ -1,38 +1,31 @@
 // Stand-in for Unity's rendering side (cameras, renderers, meshes, materials, shaders, lights,
 // gizmos, URP camera data) and the Animator, written for this project because the engine cannot
 // run here. Nothing is drawn; the state the game reads back and the camera maths are real.
-using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum CullMode { Off = 0, Front = 1, Back = 2 }
+    // Only the values the scripts use, with Unity's numbers.
+    public enum CullMode { Back = 2 }
 
-    public enum CompareFunction
-    {
-        Disabled = 0, Never = 1, Less = 2, Equal = 3, LessEqual = 4, Greater = 5, NotEqual = 6,
-        GreaterEqual = 7, Always = 8
-    }
+    public enum CompareFunction { NotEqual = 6 }
 
-    public enum StencilOp
-    {
-        Keep = 0, Zero = 1, Replace = 2, IncrementSaturate = 3, DecrementSaturate = 4, Invert = 5,
-        IncrementWrap = 6, DecrementWrap = 7
-    }
+    public enum StencilOp { Replace = 2 }
 
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
+    public enum ShadowCastingMode { Off = 0, On = 1 }
 }
 
 namespace UnityEngine.Rendering.Universal
 {
     public enum CameraRenderType { Base = 0, Overlay = 1 }
 
-    public enum CameraOverrideOption { Off = 0, On = 1, UsePipelineSettings = 2 }
+    public enum CameraOverrideOption { Off = 0, UsePipelineSettings = 2 }
 
     public class UniversalAdditionalCameraData : Component
     {
-        private readonly List<Camera> stack = new List<Camera>();
+        private readonly List<Camera> stack = new();
 
         public CameraRenderType renderType { get; set; } = CameraRenderType.Base;
         public bool renderPostProcessing { get; set; }
@@ -45,14 +38,8 @@ namespace UnityEngine.Rendering.Universal
 
     public static class CameraExtensions
     {
-        public static UniversalAdditionalCameraData GetUniversalAdditionalCameraData(this Camera camera)
-        {
-            if (camera.gameObject.TryGetComponent(out UniversalAdditionalCameraData data))
-            {
-                return data;
-            }
-            return camera.gameObject.AddComponent<UniversalAdditionalCameraData>();
-        }
+        public static UniversalAdditionalCameraData GetUniversalAdditionalCameraData(this Camera camera) =>
+            camera.gameObject.TryGetComponent(out UniversalAdditionalCameraData data) ? data : camera.gameObject.AddComponent<UniversalAdditionalCameraData>();
     }
 }
 
@@ -67,8 +54,9 @@ namespace UnityEngine
         public bool useOcclusionCulling { get; set; } = true;
 
         // The camera covers the whole screen (viewport rect 0,0,1,1).
-        public Rect pixelRect => new Rect(0f, 0f, Screen.width, Screen.height);
+        public Rect pixelRect => new(0f, 0f, Screen.width, Screen.height);
         public float aspect => (float)Screen.width / Screen.height;
+        private float tangent => Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
 
         public void CopyFrom(Camera other)
         {
@@ -88,40 +76,33 @@ namespace UnityEngine
             float depth = local.z;
             // A point in the camera plane has no projection; keep it finite.
             float divisor = Mathf.Abs(depth) < 1e-7f ? (depth < 0f ? -1e-7f : 1e-7f) : depth;
-            float tangent = Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
-            float x = 0.5f + 0.5f * local.x / (divisor * tangent * aspect);
-            float y = 0.5f + 0.5f * local.y / (divisor * tangent);
-            return new Vector3(x, y, depth);
+            return new(0.5f + 0.5f * local.x / (divisor * tangent * aspect), 0.5f + 0.5f * local.y / (divisor * tangent), depth);
         }
 
         public Vector3 WorldToScreenPoint(Vector3 position)
         {
             Vector3 viewport = WorldToViewportPoint(position);
             Rect rect = pixelRect;
-            return new Vector3(rect.x + viewport.x * rect.width, rect.y + viewport.y * rect.height, viewport.z);
+            return new(rect.x + viewport.x * rect.width, rect.y + viewport.y * rect.height, viewport.z);
         }
 
         public Ray ViewportPointToRay(Vector3 position)
         {
-            float tangent = Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
-            Vector3 local = new Vector3((position.x * 2f - 1f) * tangent * aspect, (position.y * 2f - 1f) * tangent, 1f);
+            Vector3 local = new((position.x * 2f - 1f) * tangent * aspect, (position.y * 2f - 1f) * tangent, 1f);
             Quaternion rotation = transform.rotation;
-            Vector3 origin = transform.position + rotation * (local * nearClipPlane);
-            return new Ray(origin, (rotation * local).normalized);
+            return new(transform.position + rotation * (local * nearClipPlane), (rotation * local).normalized);
         }
 
         public Ray ScreenPointToRay(Vector3 position)
         {
             Rect rect = pixelRect;
-            return ViewportPointToRay(new Vector3((position.x - rect.x) / rect.width, (position.y - rect.y) / rect.height, 0f));
+            return ViewportPointToRay(new((position.x - rect.x) / rect.width, (position.y - rect.y) / rect.height, 0f));
         }
     }
 
     public class Light : Behaviour
     {
-        public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public Color color { get; set; } = Color.white;
     }
 
     public class Mesh : Object
@@ -130,7 +111,7 @@ namespace UnityEngine
         private int[] triangleList = new int[0];
         private Vector2[] uvList = new Vector2[0];
 
-        public Bounds bounds { get; set; }
+        public Bounds bounds { get; private set; }
         public int subMeshCount { get; set; } = 1;
 
         // Unity hands out copies, so editing a returned array changes nothing until assigned.
@@ -140,7 +121,7 @@ namespace UnityEngine
             set
             {
                 vertexList = value == null ? new Vector3[0] : (Vector3[])value.Clone();
-                UpdateBounds();
+                bounds = vertexList.Length == 0 ? new(Vector3.zero, Vector3.zero) : Enclosing(vertexList);
             }
         }
 
@@ -150,16 +131,12 @@ namespace UnityEngine
             set
             {
                 int[] list = value ?? new int[0];
-                foreach (int index in list)
+                if (list.Any(index => index < 0 || index >= vertexList.Length))
                 {
-                    if (index < 0 || index >= vertexList.Length)
-                    {
-                        Debug.LogError("Failed setting triangles. Some indices are referencing out of bounds vertices.");
-                        return;
-                    }
+                    Debug.LogError("Failed setting triangles. Some indices are referencing out of bounds vertices.");
+                    return;
                 }
                 triangleList = (int[])list.Clone();
-                UpdateBounds();
             }
         }
 
@@ -169,20 +146,15 @@ namespace UnityEngine
             set => uvList = value == null ? new Vector2[0] : (Vector2[])value.Clone();
         }
 
-        private void UpdateBounds()
+        internal static Bounds Enclosing(IEnumerable<Vector3> points)
         {
-            if (vertexList.Length == 0)
+            Vector3 min = points.First(), max = min;
+            foreach (Vector3 point in points)
             {
-                bounds = new Bounds(Vector3.zero, Vector3.zero);
-                return;
+                min = Vector3.Min(min, point);
+                max = Vector3.Max(max, point);
             }
-            Vector3 min = vertexList[0], max = vertexList[0];
-            foreach (Vector3 vertex in vertexList)
-            {
-                min = Vector3.Min(min, vertex);
-                max = Vector3.Max(max, vertex);
-            }
-            bounds = new Bounds((min + max) * 0.5f, max - min);
+            return new((min + max) * 0.5f, max - min);
         }
     }
 
@@ -228,33 +200,17 @@ namespace UnityEngine
                 Mesh mesh = TryGetComponent(out MeshFilter filter) ? filter.sharedMesh : null;
                 if (mesh == null)
                 {
-                    return new Bounds(transform.position, Vector3.zero);
+                    return new(transform.position, Vector3.zero);
                 }
                 Bounds local = mesh.bounds;
                 Matrix4x4 matrix = transform.localToWorldMatrix;
-                Vector3 min = Vector3.zero, max = Vector3.zero;
-                for (int corner = 0; corner < 8; corner++)
-                {
-                    Vector3 point = local.center + Vector3.Scale(local.extents, new Vector3(
-                        (corner & 1) == 0 ? -1f : 1f, (corner & 2) == 0 ? -1f : 1f, (corner & 4) == 0 ? -1f : 1f));
-                    Vector3 world = matrix.MultiplyPoint3x4(point);
-                    min = corner == 0 ? world : Vector3.Min(min, world);
-                    max = corner == 0 ? world : Vector3.Max(max, world);
-                }
-                return new Bounds((min + max) * 0.5f, max - min);
+                return Mesh.Enclosing(Enumerable.Range(0, 8).Select(corner => matrix.MultiplyPoint3x4(local.center + Vector3.Scale(local.extents,
+                    new((corner & 1) == 0 ? -1f : 1f, (corner & 2) == 0 ? -1f : 1f, (corner & 4) == 0 ? -1f : 1f)))));
             }
         }
 
-        public void SetPropertyBlock(MaterialPropertyBlock properties)
-        {
-            propertyBlock = properties == null ? null : properties.Copy();
-        }
-
-        public void GetPropertyBlock(MaterialPropertyBlock properties)
-        {
-            properties.Clear();
-            propertyBlock?.CopyTo(properties);
-        }
+        public void SetPropertyBlock(MaterialPropertyBlock properties) => propertyBlock = properties?.Copy();
+        public void GetPropertyBlock(MaterialPropertyBlock properties) => properties.CopyFrom(propertyBlock);
     }
 
     public class MeshRenderer : Renderer
@@ -263,10 +219,10 @@ namespace UnityEngine
 
     public class Shader : Object
     {
-        private static readonly Dictionary<string, int> propertyIds = new Dictionary<string, int>();
-        private static readonly Dictionary<string, Shader> registered = new Dictionary<string, Shader>();
+        private static readonly Dictionary<string, int> propertyIds = new();
+        private static readonly Dictionary<string, Shader> registered = new();
 
-        internal Shader(string name)
+        private Shader(string name)
         {
             this.name = name;
         }
@@ -275,34 +231,16 @@ namespace UnityEngine
 
         public static int PropertyToID(string name)
         {
-            lock (propertyIds)
+            if (!propertyIds.TryGetValue(name, out int id))
             {
-                if (!propertyIds.TryGetValue(name, out int id))
-                {
-                    id = propertyIds.Count + 1;
-                    propertyIds.Add(name, id);
-                }
-                return id;
+                id = propertyIds.Count + 1;
+                propertyIds.Add(name, id);
             }
+            return id;
         }
 
-        public static Shader Find(string name)
-        {
-            lock (registered)
-            {
-                return name != null && registered.TryGetValue(name, out Shader shader) && shader != null ? shader : null;
-            }
-        }
-
-        internal static Shader Register(string name)
-        {
-            Shader shader = new Shader(name);
-            lock (registered)
-            {
-                registered[name] = shader;
-            }
-            return shader;
-        }
+        public static Shader Find(string name) => name != null && registered.TryGetValue(name, out Shader shader) && shader != null ? shader : null;
+        internal static Shader Register(string name) => registered[name] = new Shader(name);
     }
 
     public static partial class EngineHost
@@ -313,22 +251,20 @@ namespace UnityEngine
         // Unity fires events only from playing clips; the host plays that part.
         public static void FireAnimationEvent(Animator animator, AnimationClip clip, string function, int intParameter)
         {
-            if (animator == null || !animator.isActiveAndEnabled)
+            if (animator != null && animator.isActiveAndEnabled)
             {
-                return;
+                AnimationEvent animationEvent = new() { intParameter = intParameter, isFiredByAnimator = true, animatorClipInfo = new(clip) };
+                Engine.SendMessage(animator.gameObject, function, animationEvent);
             }
-            AnimationEvent animationEvent = new AnimationEvent { functionName = function, intParameter = intParameter };
-            animationEvent.isFiredByAnimator = true;
-            animationEvent.animatorClipInfo = new AnimatorClipInfo(clip);
-            Engine.SendMessage(animator.gameObject, function, animationEvent);
         }
     }
 
     public class Material : Object
     {
-        private readonly Dictionary<int, float> floats = new Dictionary<int, float>();
-        private readonly Dictionary<int, Vector4> vectors = new Dictionary<int, Vector4>();
-        private readonly HashSet<string> keywords = new HashSet<string>();
+        private readonly Dictionary<int, float> floats = new();
+        private readonly Dictionary<int, Vector4> vectors = new();
+        private readonly HashSet<string> keywords = new();
+        private readonly Shader shader;
         private int customRenderQueue = -1;
 
         public Material(Shader shader)
@@ -341,12 +277,10 @@ namespace UnityEngine
             shader = source.shader;
             name = source.name;
             customRenderQueue = source.customRenderQueue;
-            floats = new Dictionary<int, float>(source.floats);
-            vectors = new Dictionary<int, Vector4>(source.vectors);
-            keywords = new HashSet<string>(source.keywords);
+            floats = new(source.floats);
+            vectors = new(source.vectors);
+            keywords = new(source.keywords);
         }
-
-        public Shader shader { get; set; }
 
         // -1 means the shader's own queue.
         public int renderQueue
@@ -356,57 +290,27 @@ namespace UnityEngine
         }
 
         public void SetFloat(int nameID, float value) => floats[nameID] = value;
-        public float GetFloat(int nameID) => floats.TryGetValue(nameID, out float value) ? value : 0f;
-
         // Colours and vectors share storage, as in Unity.
-        public void SetVector(int nameID, Vector4 value) => vectors[nameID] = value;
-        public Vector4 GetVector(int nameID) => vectors.TryGetValue(nameID, out Vector4 value) ? value : Vector4.zero;
-        public void SetColor(int nameID, Color value) => vectors[nameID] = new Vector4(value.r, value.g, value.b, value.a);
-
-        public Color GetColor(int nameID)
-        {
-            Vector4 value = GetVector(nameID);
-            return new Color(value.x, value.y, value.z, value.w);
-        }
-
+        public void SetColor(int nameID, Color value) => vectors[nameID] = new(value.r, value.g, value.b, value.a);
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public sealed class MaterialPropertyBlock
     {
-        private readonly Dictionary<int, float> floats = new Dictionary<int, float>();
-        private readonly Dictionary<int, Vector4> vectors = new Dictionary<int, Vector4>();
+        private Dictionary<int, float> floats = new();
+        private Dictionary<int, Vector4> vectors = new();
 
         public void SetFloat(int nameID, float value) => floats[nameID] = value;
         public float GetFloat(int nameID) => floats.TryGetValue(nameID, out float value) ? value : 0f;
         public void SetVector(int nameID, Vector4 value) => vectors[nameID] = value;
-        public Vector4 GetVector(int nameID) => vectors.TryGetValue(nameID, out Vector4 value) ? value : Vector4.zero;
 
-        public void Clear()
-        {
-            floats.Clear();
-            vectors.Clear();
-        }
+        internal MaterialPropertyBlock Copy() => new() { floats = new(floats), vectors = new(vectors) };
 
-        internal MaterialPropertyBlock Copy()
+        // Takes the values of source, or none for null.
+        internal void CopyFrom(MaterialPropertyBlock source)
         {
-            MaterialPropertyBlock copy = new MaterialPropertyBlock();
-            CopyTo(copy);
-            return copy;
-        }
-
-        internal void CopyTo(MaterialPropertyBlock target)
-        {
-            foreach (KeyValuePair<int, float> pair in floats)
-            {
-                target.floats[pair.Key] = pair.Value;
-            }
-            foreach (KeyValuePair<int, Vector4> pair in vectors)
-            {
-                target.vectors[pair.Key] = pair.Value;
-            }
+            floats = source == null ? new() : new(source.floats);
+            vectors = source == null ? new() : new(source.vectors);
         }
     }
 
@@ -447,8 +351,8 @@ namespace UnityEngine
     public class Animator : Behaviour
     {
         // A copy made by Instantiate starts from its own, empty parameters.
-        [NonSerialized] private readonly Dictionary<int, bool> bools = new Dictionary<int, bool>();
-        [NonSerialized] private readonly Dictionary<int, float> floats = new Dictionary<int, float>();
+        [System.NonSerialized] private readonly Dictionary<int, bool> bools = new();
+        [System.NonSerialized] private readonly Dictionary<int, float> floats = new();
 
         // FNV-1a: string.GetHashCode changes between runs, parameter hashes must not.
         public static int StringToHash(string name)
@@ -473,20 +377,14 @@ namespace UnityEngine
 
     public struct AnimatorClipInfo
     {
-        internal AnimatorClipInfo(AnimationClip clip)
-        {
-            this.clip = clip;
-        }
+        internal AnimatorClipInfo(AnimationClip clip) => this.clip = clip;
 
         public AnimationClip clip { get; }
     }
 
     public sealed class AnimationEvent
     {
-        public string functionName { get; set; } = string.Empty;
         public int intParameter { get; set; }
-        public float floatParameter { get; set; }
-        public string stringParameter { get; set; } = string.Empty;
         public bool isFiredByAnimator { get; internal set; }
         public AnimatorClipInfo animatorClipInfo { get; internal set; }
     }
