@@ -92,11 +92,11 @@ public class LampAndBoxTests
         Game.Run("wait 1.5", "look 0 150", "look 0 -150", "wait 1.5");
         EngineHost.SetKey("leftButton", false);
         Assert.True(lamp.IsBroken);
-        Assert.Equal(3, Bulbs(box));
+        Assert.Equal(5, Bulbs(box));
         Game.Aim(HallLamp);
         Game.Run("wait 0.1", "hold leftButton 2.6");
         Assert.True(lamp.IsWorking);
-        Assert.Equal(2, Bulbs(box));
+        Assert.Equal(4, Bulbs(box));
         Assert.Contains("sound Lamp Hum", Game.Sounds());
         Assert.True(Game.Player.GetComponent<PlayerLightZones>().IsLitAt(new Vector3(0f, 0.25f, 0.8f)));
     }

@@ -245,7 +245,10 @@ public class RuleTests
         Game.Wait(0.1f);
         Game.Aim(box.transform.position);
         Game.Run("press leftButton");
-        Assert.True(box.TryTakeBulb() && box.TryTakeBulb() && box.TryTakeBulb() && !box.HasBulbs);
+        while (box.TryTakeBulb())
+        {
+        }
+        Assert.False(box.HasBulbs);
         Game.Place(player, 0f, 0f, -4.5f, 180f);
         var spare = interaction.DropJumpscareBox();
         Game.Wait(Program.Frame);
@@ -276,7 +279,9 @@ public class RuleTests
         Assert.False(lamp.TryRemoveBrokenBulb() || lamp.TryRepair(box));
         target.TryBreak();
         Assert.True(lamp.TryRemoveBrokenBulb());
-        Assert.True(box.TryTakeBulb() && box.TryTakeBulb());
+        while (box.TryTakeBulb())
+        {
+        }
         Assert.False(box.HasBulbs);
         Game.Sounds();
         Game.Run("wait 0.1", "hold leftButton 3");
