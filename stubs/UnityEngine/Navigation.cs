@@ -80,7 +80,7 @@ public class NavMeshAgent : Behaviour
     const float OnMeshTolerance = 0.3f, AngularSpeed = 120f;
     readonly NavMeshPath path = new();
     Vector3 simulated, lastWritten;
-    bool placed, hasPath, followTransform = true;
+    bool placed, onMesh, hasPath, followTransform = true;
 
     public int agentTypeID { get; set; }
     public int areaMask { get; set; } = NavMesh.AllAreas;
@@ -93,7 +93,16 @@ public class NavMeshAgent : Behaviour
     public Vector3 velocity { get; private set; }
     public NavMeshPathStatus pathStatus { get; private set; } = NavMeshPathStatus.PathComplete;
     public bool pathPending => false;
-    public bool isOnNavMesh => NavMesh.Sample(nextPosition, out _, OnMeshTolerance, areaMask);
+    // A path runs straight between two points of the surface, so an agent walking it stays on the
+    // mesh even where the line leaves the tops of the colliders, as between floors.
+    public bool isOnNavMesh
+    {
+        get
+        {
+            Sync();
+            return onMesh;
+        }
+    }
     public Vector3 steeringTarget => hasPath ? Destination : nextPosition;
     public float remainingDistance => hasPath ? Vector3.Distance(nextPosition, Destination) : 0f;
     Vector3 Destination => path.corners[path.corners.Length - 1];
@@ -121,14 +130,14 @@ public class NavMeshAgent : Behaviour
     {
         if (!NavMesh.Sample(point, out NavMeshHit hit, tolerance, areaMask)) return false;
         simulated = hit.position;
-        placed = true;
+        placed = onMesh = true;
         return true;
     }
 
     void Place()
     {
         simulated = FootOfTransform;
-        Snap(simulated, OnMeshTolerance);
+        onMesh = Snap(simulated, OnMeshTolerance);
         lastWritten = transform.position;
         placed = true;
     }
