@@ -86,7 +86,7 @@ public static class Program
                 case "click":
                 case "hover":
                 case "leave":
-                    var target = FindActive(string.Join(' ', words.Skip(1)));
+                    var target = Find<Transform>(string.Join(' ', words.Skip(1)))?.gameObject;
                     if (target == null)
                         return $"no UI object named '{string.Join(' ', words.Skip(1))}'";
                     if (words[0] == "click") EngineHost.Click(target);
@@ -104,9 +104,6 @@ public static class Program
         }
         return $"unknown command '{words[0]}' (wait, hold, press, look, click, hover, leave, status)";
     }
-
-    static GameObject FindActive(string name) =>
-        UnityEngine.Object.FindObjectsByType<Transform>().Select(node => node.gameObject).FirstOrDefault(node => node.name == name);
 
     static T Find<T>(string name) where T : Component =>
         UnityEngine.Object.FindObjectsByType<T>().FirstOrDefault(component => component.name == name);
