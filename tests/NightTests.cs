@@ -66,54 +66,68 @@ public class NightTests
     }
 
     [Fact]
-    public void Job16_HuntWalksThroughTheDoorwayAndBreaksTheLamp()
+    public void Job16_HuntGoesThroughTheDoorwayAndUpTheStairsAndBreaksTheLamp()
     {
         Game.Start(Scenes.Night);
         var hunter = Game.Hunter;
         var movement = hunter.GetComponent<NavMeshMonsterMovement>();
-        var kitchen = Game.Lamp("Kitchen");
-        Game.Place(hunter, -1.2f, 0f, 1.6f);
-        Game.Hunt("Kitchen");
+        var landing = Game.Lamp("Landing");
+        // From the study, behind the inner wall, the way to the landing runs through the doorway
+        // and up the stairs.
+        Game.Place(hunter, -4f, 0f, 6.6f);
+        Game.Hunt("Landing");
         var door = Game.One<CottageDoor>().transform;
-        float bend = 0f, doorwayX = 1f, openedAt = 9f;
-        for (int frame = 0; frame < 480 && !kitchen.IsBroken; frame++)
+        float bend = 0f, doorwayX = 9f, openedAt = 0f, offTheSteps = 0f;
+        for (int frame = 0; frame < 1800 && !landing.IsBroken; frame++)
         {
             EngineHost.Step(Program.Frame);
+            var position = hunter.transform.position;
             bend = Mathf.Max(bend, movement.CrouchAmount);
-            if (openedAt > 4f && door.localEulerAngles.y != 0f)
-                openedAt = hunter.transform.position.z;
-            if (Mathf.Abs(hunter.transform.position.z - 4f) < 0.05f)
-                doorwayX = hunter.transform.position.x;
+            if (openedAt == 0f && door.localEulerAngles.y != 0f)
+                openedAt = position.z;
+            if (position.y < 1f && Mathf.Abs(position.z - 4f) < 0.05f)
+                doorwayX = position.x;
+            // The floors and the steps all stand at heights 0.2 m apart.
+            offTheSteps = Mathf.Max(offTheSteps, Mathf.Abs(position.y * 5f - Mathf.RoundToInt(position.y * 5f)));
         }
-        Assert.True(kitchen.IsBroken);
+        Assert.True(landing.IsBroken);
         Assert.Equal(0f, doorwayX, 1);
+        Assert.True(offTheSteps < 0.01f);
         Assert.True(bend > 0.9f);
         var sounds = Game.Sounds();
         Assert.Contains("sound Door Open", sounds);
         // The door swings open ahead of the monster, before it reaches the doorway.
-        Assert.InRange(openedAt, 3f, 3.6f);
+        Assert.InRange(openedAt, 4.4f, 5f);
         Assert.Contains("sound Lamp Break at 0.8", sounds);
-        Assert.False(kitchen.GetComponentsInChildren<Light>()[0].enabled);
+        Assert.False(landing.GetComponentsInChildren<Light>()[0].enabled);
     }
 
     [Fact]
-    public void Job17_ChaseScreamsThenLoopsMusicAndStopsInLight()
+    public void Job17_ChaseScreamsLoopsMusicStopsInLightAndComesDownTheStairsToAJumpscare()
     {
         Game.Start(Scenes.Night);
         var hunter = Game.Hunter;
+        var player = Game.Player;
         var music = Game.Find<AudioSource>("Chase Music");
-        Game.Place(Game.Player, 6f, 0f, -4f);
+        Game.Place(hunter, 5.5f, 3.2f, 6.6f);
+        Game.Place(player, 6f, 0f, -4f);
         Game.Wait(Program.Frame);
         Assert.True(hunter.IsPursuingPlayer);
         Assert.Contains("sound Chase Scream at 1", Game.Sounds());
-        float distance = Vector3.Distance(hunter.transform.position, Game.Player.transform.position);
+        float distance = Vector3.Distance(hunter.transform.position, player.transform.position);
         Game.Wait(1.7f);
         Assert.Contains("sound Chase Music at 1", Game.Sounds());
         Assert.True(music.isPlaying && music.loop);
-        Assert.True(Vector3.Distance(hunter.transform.position, Game.Player.transform.position) < distance - 3f);
-        Game.Place(Game.Player, 0f, 0f, -1.6f);
+        Assert.True(Vector3.Distance(hunter.transform.position, player.transform.position) < distance - 3f);
+        Game.Place(player, 0f, 0f, -1.6f);
         Game.Wait(Program.Frame);
         Assert.False(hunter.IsPursuingPlayer || music.isPlaying);
+        // Back in the dark, the monster comes on down the stairs and the jumpscare follows.
+        Game.Place(player, 6f, 0f, -4f);
+        for (int frame = 0; frame < 600 && !player.IsCinematicLocked; frame++)
+            EngineHost.Step(Program.Frame);
+        Assert.True(player.IsCinematicLocked);
+        Assert.Equal(0f, hunter.transform.position.y);
     }
 
     [Fact]

@@ -129,7 +129,7 @@ public class RuleTests
         var route = new MonsterRoute(Game.Hunter.GetComponent<NavMeshAgent>(),
             Object.FindObjectsByType<MonsterDoorway>(), Object.FindObjectsByType<MonsterCorridorWaypoint>());
         Assert.Equal("0,0,4 0,0,6.3", Route(route, V(-1.2f, 0f, 1.6f), V(0f, 0f, 6.3f), true));
-        Assert.Equal("-3,0,6", Route(route, V(-3f, 0f, 1f), V(-3f, 0f, 6f), true));
+        Assert.Equal("0,0,4 -2.2,0,6.6 -3,0,6", Route(route, V(-3f, 0f, 1f), V(-3f, 0f, 6f), true));
         Assert.Equal("-2.2,0,6.6 0,0,7", Route(route, V(-4f, 0f, 6.6f), V(0f, 0f, 7f), true));
         Assert.Equal("0,0,7", Route(route, V(-4f, 0f, 6.6f), V(0f, 0f, 7f), false));
         Assert.Equal("-1.9,0,6.6", Route(route, V(-4f, 0f, 6.6f), V(-1.9f, 0f, 6.6f), true));
