@@ -124,14 +124,13 @@ public static class NavMesh
     }
 
     // The nearest place of the surface: the nearest point of the nearest cell.
-    static int Nearest(Vector3 source, float maxDistance, int areaMask, out NavMeshHit hit)
+    static int Nearest(Surface mesh, Vector3 source, float maxDistance, int areaMask, out NavMeshHit hit)
     {
         float infinity = float.PositiveInfinity, nearest = infinity, half = Spacing * 0.5f;
         hit = new NavMeshHit { position = new Vector3(infinity, infinity, infinity) };
         int found = -1;
         if ((areaMask & WalkableArea) == 0)
             return found;
-        var mesh = Baked();
         for (int column = Cell(source.x - maxDistance); column <= Cell(source.x + maxDistance); column++)
             for (int row = Cell(source.z - maxDistance); row <= Cell(source.z + maxDistance); row++)
             {
@@ -155,7 +154,7 @@ public static class NavMesh
     }
 
     internal static bool Sample(Vector3 source, out NavMeshHit hit, float maxDistance, int areaMask) =>
-        Nearest(source, maxDistance, areaMask, out hit) >= 0;
+        Nearest(Baked(), source, maxDistance, areaMask, out hit) >= 0;
 
     // The same place moved onto the surface's height nearest the level it stood at.
     internal static Vector3 Ground(Vector3 point, float level)
@@ -220,9 +219,9 @@ public static class NavMesh
     // points where the way turns.
     internal static bool Path(Vector3 source, Vector3 target, int areaMask, NavMeshPath path)
     {
-        int from = Nearest(source, EndProjection, areaMask, out NavMeshHit start);
-        int to = Nearest(target, EndProjection, areaMask, out NavMeshHit end);
         var mesh = Baked();
+        int from = Nearest(mesh, source, EndProjection, areaMask, out NavMeshHit start);
+        int to = Nearest(mesh, target, EndProjection, areaMask, out NavMeshHit end);
         var way = from >= 0 && to >= 0 ? Search(mesh, from, to) : null;
         path.status = way != null ? NavMeshPathStatus.PathComplete : NavMeshPathStatus.PathInvalid;
         path.corners = new Vector3[0];
