@@ -187,6 +187,12 @@ public class NightTests
         Assert.Matches("sound Monster Step [1-3] at 0.9", Game.Sounds());
         Assert.InRange(monster.Find("Steps").GetComponent<AudioSource>().pitch, 0.48f, 0.54f);
         var print = Object.FindObjectsByType<MeshRenderer>().First(renderer => renderer.enabled && renderer.name.StartsWith("Footprint "));
+        // The quad's front face (clockwise, as Unity draws it) must face up out of the lit floor.
+        var quad = print.GetComponent<MeshFilter>().sharedMesh;
+        var corners = quad.vertices;
+        var face = quad.triangles;
+        var front = Vector3.Cross(corners[face[1]] - corners[face[0]], corners[face[2]] - corners[face[0]]);
+        Assert.True((print.transform.rotation * front).y > 0f);
         var block = new MaterialPropertyBlock();
         Game.Wait(2.5f);
         print.GetPropertyBlock(block);

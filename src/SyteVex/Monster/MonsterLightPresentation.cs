@@ -246,12 +246,13 @@ namespace SyteVex.Monster
             var print = prints[nextPrint];
             nextPrint = (nextPrint + 1) % prints.Length;
             // Forward is flattened onto the surface so the print's up axis follows the walking
-            // direction on slopes.
+            // direction on slopes; the quad's front face looks along its -z, so +z points into
+            // the ground.
             var tangentForward = Vector3.ProjectOnPlane(forward, hit.normal).normalized;
             var printTransform = print.Renderer.transform;
             printTransform.SetPositionAndRotation(
                 hit.point + hit.normal * .009f,
-                Quaternion.LookRotation(hit.normal, tangentForward));
+                Quaternion.LookRotation(-hit.normal, tangentForward));
             // A negative x scale mirrors the right footprint from the same texture.
             printTransform.localScale = new Vector3(left ? .24f : -.24f, .33f, 1f);
             print.ExpiresAt = Time.time + footprintLifetime;
