@@ -95,10 +95,9 @@ namespace SyteVex.Monster
 
         private Vector3 NeckPosition => neck != null ? neck.position : transform.position + Vector3.up * 1.8f;
         /// <summary>
-        /// Without a head, the face falls back above the neck by ZoomDuration used as a length of
-        /// 0.22.
+        /// Without a head, the face falls back to 0.22 above the neck.
         /// </summary>
-        private Vector3 FacePosition => head != null ? head.position + Vector3.up * 0.08f : NeckPosition + Vector3.up * ZoomDuration;
+        private Vector3 FacePosition => head != null ? head.position + Vector3.up * 0.08f : NeckPosition + Vector3.up * 0.22f;
 
         private System.Collections.IEnumerator Play(MonsterLampTarget[] teleportTargets)
         {

@@ -92,7 +92,7 @@ namespace SyteVex.Monster
         /// <summary>
         /// Probes at 0.45 above the foot, correcting for the agent's base offset.
         /// </summary>
-        Vector3 DoorProbePosition => transform.position + Vector3.up * (DoorOpeningLeadTime - agent.baseOffset);
+        Vector3 DoorProbePosition => transform.position + Vector3.up * (.45f - agent.baseOffset);
 
         public override void Stop()
         {
