@@ -113,10 +113,10 @@ public sealed class InteractionReticle : UnityEngine.UI.MaskableGraphic
             int next = (segment + 1) % Segments;
             // Each ring is stitched to the one added just before it, so rings must be added from
             // the inside out.
-            int outer = first - Segments;
+            int previous = first - Segments;
             // VertexHelper.AddTriangle uses Unity UI's clockwise winding order.
-            mesh.AddTriangle(outer + segment, outer + next, first + segment);
-            mesh.AddTriangle(outer + next, first + next, first + segment);
+            mesh.AddTriangle(previous + segment, previous + next, first + segment);
+            mesh.AddTriangle(previous + next, first + next, first + segment);
         }
     }
 

@@ -336,12 +336,12 @@ public sealed class LampInteraction : MonoBehaviour
 
             if (marker == null)
             {
-                var object2D = new GameObject("Broken Lamp Hint", typeof(RectTransform));
-                object2D.layer = hintCanvas.gameObject.layer;
-                object2D.transform.SetParent(hintCanvas, false);
+                var hintObject = new GameObject("Broken Lamp Hint", typeof(RectTransform));
+                hintObject.layer = hintCanvas.gameObject.layer;
+                hintObject.transform.SetParent(hintCanvas, false);
                 // First sibling draws hints behind the other HUD elements on the root canvas.
-                object2D.transform.SetAsFirstSibling();
-                marker = object2D.AddComponent<BrokenLampMarker>();
+                hintObject.transform.SetAsFirstSibling();
+                marker = hintObject.AddComponent<BrokenLampMarker>();
                 marker.raycastTarget = false;
                 lampMarkers[lamp] = marker;
             }
@@ -362,13 +362,13 @@ public sealed class LampInteraction : MonoBehaviour
 
         // The icon is placed 0.1 m below the centre of the lamp's box collider; a lamp without a
         // BoxCollider gets no hint.
-        var wickWorld = lamp.transform.TransformPoint(lampCollider.center) + Vector3.down * 0.1f;
-        var screen = viewCamera.WorldToScreenPoint(wickWorld);
+        var hintPoint = lamp.transform.TransformPoint(lampCollider.center) + Vector3.down * 0.1f;
+        var screen = viewCamera.WorldToScreenPoint(hintPoint);
         // A point behind the camera, or in front of the near plane, or off screen gets no icon.
         if (screen.z <= viewCamera.nearClipPlane || !viewCamera.pixelRect.Contains(screen)) return false;
 
         var ray = viewCamera.ScreenPointToRay(screen);
-        var occluder = FindAimCollider(ray, Vector3.Distance(ray.origin, wickWorld));
+        var occluder = FindAimCollider(ray, Vector3.Distance(ray.origin, hintPoint));
         // The hint shows only when the first thing hit on the way to the lamp is that lamp, so
         // lamps behind walls get no icon.
         if (occluder != null && occluder.GetComponentInParent<CeilingLamp>() != lamp) return false;

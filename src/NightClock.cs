@@ -212,10 +212,10 @@ public sealed class NightClock : MonoBehaviour
     private IEnumerator FadeToDawn()
     {
         dawnFade = new GameObject("Fade to Dawn", typeof(RectTransform), typeof(Canvas));
-        Canvas ladder = dawnFade.GetComponent<Canvas>();
-        ladder.renderMode = RenderMode.ScreenSpaceOverlay;
+        Canvas canvas = dawnFade.GetComponent<Canvas>();
+        canvas.renderMode = RenderMode.ScreenSpaceOverlay;
         // The highest sorting order draws the fade above every other canvas.
-        ladder.sortingOrder = short.MaxValue;
+        canvas.sortingOrder = short.MaxValue;
         RectTransform fade = CreateRect("Black", dawnFade.transform, Vector2.zero, Vector2.zero,
             Vector2.zero);
         fade.anchorMax = Vector2.one;
@@ -254,11 +254,11 @@ public sealed class NightClock : MonoBehaviour
 
         // The bar counts down the grace period in darkness, and the light refill once the
         // threshold is reached.
-        bool fuseRefilling = !inLight && RewindThresholdReached;
+        bool rewinding = !inLight && RewindThresholdReached;
         bool draining = inLight && RewindThresholdReached;
         status.gameObject.SetActive(!inLight || draining);
         status.text = inLight ? "Оставайтесь на свету" : "В темноте время пойдёт назад";
-        bar.gameObject.SetActive((!inLight && !fuseRefilling) || draining);
+        bar.gameObject.SetActive((!inLight && !rewinding) || draining);
         if (bar.gameObject.activeSelf)
         {
             float remaining = draining

@@ -220,16 +220,16 @@ namespace SyteVex.Monster
             {
                 // No official Sprites/Default dependency: every planar primitive
                 // uses the installed UI/Default shader, including this overlay.
-                GameObject canvas = new GameObject("Jumpscare Blackout", typeof(RectTransform), typeof(Canvas), typeof(CanvasGroup), typeof(Image));
-                canvas.transform.SetParent(player.transform, false);
-                Canvas component = canvas.GetComponent<Canvas>();
-                component.renderMode = RenderMode.ScreenSpaceOverlay;
+                GameObject overlay = new GameObject("Jumpscare Blackout", typeof(RectTransform), typeof(Canvas), typeof(CanvasGroup), typeof(Image));
+                overlay.transform.SetParent(player.transform, false);
+                Canvas canvas = overlay.GetComponent<Canvas>();
+                canvas.renderMode = RenderMode.ScreenSpaceOverlay;
                 // Highest overlay sort order so the blackout covers other UI.
-                component.sortingOrder = short.MaxValue;
-                Image image = canvas.GetComponent<Image>();
+                canvas.sortingOrder = short.MaxValue;
+                Image image = overlay.GetComponent<Image>();
                 image.color = Color.black;
                 image.raycastTarget = false;
-                blackout = canvas.GetComponent<CanvasGroup>();
+                blackout = overlay.GetComponent<CanvasGroup>();
                 blackout.blocksRaycasts = false;
             }
             blackout.alpha = 0f;

@@ -41,7 +41,7 @@ namespace SyteVex.Monster
 
             // A corridor walk-through is valid only if the NavMesh can pass its stops
             // in order. Otherwise the route falls back to the door-only route.
-            var openingStart = start;
+            var routeStart = start;
             corridorStops.Clear();
             // Corridor stops are collected from the direct path, then each leg is recomputed from
             // the previous stop.
@@ -65,7 +65,7 @@ namespace SyteVex.Monster
                 return true;
 
             route.Clear();
-            if (!Calculate(openingStart, goal))
+            if (!Calculate(routeStart, goal))
                 return false;
             AddDoorStops(path.corners, route);
             route.Add(goal);

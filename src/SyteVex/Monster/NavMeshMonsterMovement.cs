@@ -110,10 +110,10 @@ namespace SyteVex.Monster
                 return MoveResult.Unreachable;
 
             agent.speed = chasing ? chaseSpeed : walkSpeed;
-            bool badlyOffset = (destination - lastDestination).sqrMagnitude > .2f * .2f;
+            bool destinationMoved = (destination - lastDestination).sqrMagnitude > .2f * .2f;
             // Replans when starting, when switching between walk and chase, or when the target has
             // moved over 0.2, at most once every 0.15 s.
-            if (!hasDestination || lastChasing != chasing || (badlyOffset && Time.time >= nextRepathAt))
+            if (!hasDestination || lastChasing != chasing || (destinationMoved && Time.time >= nextRepathAt))
             {
                 routeIndex = 0;
                 float projectionRadius = chasing ? PlayerProjectionRadius : LampProjectionRadius;
