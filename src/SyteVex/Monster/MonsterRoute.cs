@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using UnityEngine;
 using UnityEngine.AI;
 
 namespace SyteVex.Monster
@@ -13,7 +14,7 @@ namespace SyteVex.Monster
         readonly MonsterDoorway[] doors;
         readonly MonsterCorridorWaypoint[] corridors;
         readonly NavMeshPath path = new NavMeshPath();
-        readonly List<UnityEngine.Vector3> corridorStops = new List<UnityEngine.Vector3>();
+        readonly List<Vector3> corridorStops = new List<Vector3>();
         readonly List<Crossing> crossings = new List<Crossing>();
         readonly HashSet<MonsterDoorway> usedDoors = new HashSet<MonsterDoorway>();
 
@@ -32,8 +33,8 @@ namespace SyteVex.Monster
         /// Fills route with stops ending at the goal projected onto the NavMesh. Returns false if
         /// the goal cannot be projected or reached.
         /// </summary>
-        public bool Build(UnityEngine.Vector3 start, UnityEngine.Vector3 goal, bool useCorridors,
-                          float projectionRadius, List<UnityEngine.Vector3> route)
+        public bool Build(Vector3 start, Vector3 goal, bool useCorridors,
+                          float projectionRadius, List<Vector3> route)
         {
             route.Clear();
             if (!Project(goal, projectionRadius, out goal) || !Calculate(start, goal))
@@ -72,7 +73,7 @@ namespace SyteVex.Monster
             return true;
         }
 
-        void AddCorridorStops(UnityEngine.Vector3[] corners, UnityEngine.Vector3 goal)
+        void AddCorridorStops(Vector3[] corners, Vector3 goal)
         {
             var previous = corners[0];
             for (int index = 1; index < corners.Length; ++index)
@@ -102,7 +103,7 @@ namespace SyteVex.Monster
             }
         }
 
-        void AddDoorStops(UnityEngine.Vector3[] corners, List<UnityEngine.Vector3> route)
+        void AddDoorStops(Vector3[] corners, List<Vector3> route)
         {
             usedDoors.Clear();
             for (int index = 1; index < corners.Length; ++index)
@@ -135,10 +136,10 @@ namespace SyteVex.Monster
             }
         }
 
-        bool Calculate(UnityEngine.Vector3 start, UnityEngine.Vector3 end) =>
+        bool Calculate(Vector3 start, Vector3 end) =>
             NavMesh.CalculatePath(start, end, filter, path) && path.status == NavMeshPathStatus.PathComplete;
 
-        bool Project(UnityEngine.Vector3 point, float radius, out UnityEngine.Vector3 projected)
+        bool Project(Vector3 point, float radius, out Vector3 projected)
         {
             // projected holds hit.position whether or not the sample succeeded; callers must check
             // the result.
@@ -150,9 +151,9 @@ namespace SyteVex.Monster
         readonly struct Crossing
         {
             public readonly float Fraction;
-            public readonly UnityEngine.Vector3 Point;
+            public readonly Vector3 Point;
 
-            public Crossing(float fraction, UnityEngine.Vector3 point)
+            public Crossing(float fraction, Vector3 point)
             {
                 Fraction = fraction;
                 Point = point;
