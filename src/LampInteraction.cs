@@ -119,8 +119,7 @@ public sealed class LampInteraction : MonoBehaviour
     void ConfigureHeldItemCamera()
     {
         int layerId = LayerMask.NameToLayer("Held Items");
-        var data = viewCamera.GetUniversalAdditionalCameraData();
-        cameraStack = data.cameraStack;
+        cameraStack = viewCamera.GetUniversalAdditionalCameraData().cameraStack;
         if (layerId < 0 || cameraStack == null)
         {
             // Without the layer or a stack, no held camera is made and items are held on layer -1.
